@@ -1,0 +1,66 @@
+global using FuelStation.Application.Common.Authorization;
+global using MediatR;
+global using Microsoft.EntityFrameworkCore;
+global using FuelStation.Domain.Exceptions;
+using FuelStation.Application.Common.Security;
+using FuelStation.Application.Features.Audit.Logs;
+using FuelStation.Domain.Entities;
+using FuelStation.Domain.Enums;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.Options;
+using System.Linq.Expressions;
+using System.Security.Claims;
+
+namespace FuelStation.Application.Features.Reports;
+
+        // ─ DTO ────────────────────────────────────────────────────────────────────
+
+        public record CycleFinancialReportDto(
+            StationHeaderDto Station,
+            Guid CycleId,
+            DateOnly StartDate,
+            DateOnly EndDate,
+            CycleType CycleType,
+            decimal TotalDistributedLiters,
+            decimal TotalSoldLiters,
+            decimal FuelRevenue,
+            decimal ExtraIncome,
+            decimal TotalRevenue,
+            decimal Expenses,
+            decimal Salaries,
+            decimal Advances,
+            decimal FuelPurchasesCost,
+            decimal FuelShortageCost,
+            decimal TotalCosts,
+            decimal CarryForwardIn,
+            decimal NetProfit,
+            decimal CarryForwardOut,
+            decimal DistributableProfit,
+            DateTime ClosedAt,
+            List<PartnerDistRow> PartnerDistributions,
+            decimal TotalPurchasedLiters,
+            decimal TotalShortageLiters,
+            List<FuelTypeFinancialRow> FuelBreakdown
+        );
+
+        /// <summary>
+        /// One row per fuel type in a cycle's report. Quantities are in liters and amounts in the
+        /// station's currency; the shown code does not compute them, so relations such as Sold =
+        /// Distributed - Free or Revenue = Sold * SellPrice are not guaranteed here.
+        /// TotalPurchaseCost and NetProfit are the row's figures, and a consumer should not assume
+        /// they sum exactly to the report's FuelPurchasesCost or NetProfit without checking the
+        /// producing query.
+        /// </summary>
+        public record FuelTypeFinancialRow(
+            string  FuelTypeName,
+            decimal PurchasedQty,
+            decimal ShortageQty,
+            decimal PurchaseUnitCost,
+            decimal Distributed,
+            decimal Free,
+            decimal Sold,
+            decimal SellPrice,
+            decimal Revenue,
+            decimal TotalPurchaseCost,
+            decimal NetProfit
+        );

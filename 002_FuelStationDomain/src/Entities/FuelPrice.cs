@@ -1,0 +1,23 @@
+using FuelStation.Domain.Common;
+
+namespace FuelStation.Domain.Entities;
+
+/// <summary>
+/// Sell price per fuel type for a given cycle (spec F-02, section 6.2).
+/// </summary>
+public class FuelPrice : BaseEntity
+{
+    public Guid FuelTypeId { get; set; }
+
+    public Guid CycleId { get; set; }
+
+    /// <summary>
+    /// This is the price applied to payable liters in fuel revenue.
+    /// </summary>
+    public decimal SellPrice { get; set; }
+
+    // Navigation properties.
+    public FuelType FuelType { get; set; } = null!;
+
+    public AccountingCycle Cycle { get; set; } = null!;
+}

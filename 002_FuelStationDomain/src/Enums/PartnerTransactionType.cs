@@ -1,0 +1,14 @@
+namespace FuelStation.Domain.Enums;
+
+/// <summary>
+/// Type of a partner transaction (spec D-04).
+/// </summary>
+public enum PartnerTransactionType
+{
+    Deposit = 1,
+
+    /// <summary>
+    /// The values start at 1, so 0 is unset.
+    /// </summary>
+    Withdrawal = 2
+}
