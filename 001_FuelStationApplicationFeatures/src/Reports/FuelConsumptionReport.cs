@@ -6,13 +6,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace FuelStation.Application.Features.Reports;
 
-public record GetFuelConsumptionReportQuery(Guid StationId, DateOnly From, DateOnly To) : IRequest<FuelConsumptionReportDto>;
-
-public record FuelConsumptionReportDto(StationHeaderDto Station, DateOnly From, DateOnly To,
-    List<FuelCycleRow> Cycles, decimal TotalLitersSold, decimal TotalLitersNet, decimal TotalRevenue);
-public record FuelCycleRow(DateOnly OpenDate, DateOnly CloseDate, List<FuelTypeRow> ByFuelType, decimal Revenue);
-public record FuelTypeRow(string FuelTypeName, decimal Sold, decimal FreeLiters, decimal NetLiters, decimal UnitPrice, decimal Revenue);
-
 public class GetFuelConsumptionReportQueryHandler : IRequestHandler<GetFuelConsumptionReportQuery, FuelConsumptionReportDto>
 {
     private readonly IAppDbContext _db;

@@ -1,9 +1,5 @@
-global using FuelStation.Application.Common.Authorization;
 global using MediatR;
 global using Microsoft.EntityFrameworkCore;
-global using FuelStation.Domain.Exceptions;
-using FuelStation.Application.Common.Security;
-using FuelStation.Application.Features.Audit.Logs;
 using FuelStation.Domain.Entities;
 using FuelStation.Domain.Enums;
 using Microsoft.AspNetCore.Identity;

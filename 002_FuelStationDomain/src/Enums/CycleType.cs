@@ -14,5 +14,7 @@ public enum CycleType
     /// <summary>
     /// The values start at 1, so 0 is not a valid type.
     /// </summary>
-    Annual = 4
+    Annual = 4,
+
+    Daily = 5
 }

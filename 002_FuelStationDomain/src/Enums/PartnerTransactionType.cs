@@ -10,5 +10,10 @@ public enum PartnerTransactionType
     /// <summary>
     /// The values start at 1, so 0 is unset.
     /// </summary>
-    Withdrawal = 2
+    Withdrawal = 2,
+
+    /// <summary>
+    /// Money returned by the partner; counted against the partner's balance.
+    /// </summary>
+    Refund = 3
 }

@@ -1,5 +1,6 @@
 using FuelStation.Application.Common.Interfaces;
 using FuelStation.Domain.Entities;
+using FuelStation.Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 

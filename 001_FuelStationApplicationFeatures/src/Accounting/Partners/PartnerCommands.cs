@@ -7,7 +7,10 @@ using Microsoft.EntityFrameworkCore;
 
 namespace FuelStation.Application.Features.Accounting.Partners;
 
-public record AddPartnerCommand(string Name, string Contact) : IRequest<Guid>, IRequirePermission
+/// <summary>
+/// Contact defaults to an empty string, so a partner can be added with a name only.
+/// </summary>
+public record AddPartnerCommand(string Name, string Contact = "") : IRequest<Guid>, IRequirePermission
 {
     /// <summary>
     /// Every command in this file requires the same permission string; keep them in step.

@@ -5,25 +5,6 @@ using MediatR;
 
 namespace FuelStation.Application.Features.Fuel.FuelPurchases;
 
-// ── Command ──────────────────────────────────────────────────────────────────
-public record AddFuelPurchaseCommand(
-    Guid    FuelTypeId,
-    Guid    TankId,
-    Guid    CycleId,
-    decimal Qty,
-    decimal UnitCost,
-    DateOnly Date,
-    decimal? ReceivedQty    = null,
-    string?  ShortageNotes  = null
-) : IRequest<Guid>, IRequirePermission
-{
-    /// <summary>
-    /// The same permission string is required by add, update and delete, so one grant covers all
-    /// three.
-    /// </summary>
-    public string RequiredPermission => "FuelPurchase.Add";
-}
-
 // ── Validator ─────────────────────────────────────────────────────────────────
 public class AddFuelPurchaseCommandValidator : AbstractValidator<AddFuelPurchaseCommand>
 {

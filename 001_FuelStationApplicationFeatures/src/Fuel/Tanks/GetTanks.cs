@@ -21,6 +21,3 @@ public record TankDto(
         ? Math.Round(Stock / Capacity * 100, 0)
         : 0;
 }
-
-public record GetTanksQuery(Guid StationId)
-    : IRequest<List<TankDto>>;

@@ -9,7 +9,7 @@ namespace FuelStation.Application.Features.Fuel.Tanks;
 public record GetTanksQuery(Guid StationId) : IRequest<List<TankDto>>,
     IRequirePermission
 {
-    public string RequiredPermission => Permissions.Tanks.View;
+    public string RequiredPermission => "Fuel.Read";
 }
 public class GetTanksQueryHandler : IRequestHandler<GetTanksQuery, List<TankDto>>
 {
