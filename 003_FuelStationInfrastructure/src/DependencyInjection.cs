@@ -94,7 +94,11 @@ public static class DependencyInjection
             opts.Lockout.DefaultLockoutTimeSpan = TimeSpan.FromMinutes(10);
         })
             .AddRoles<AppRole>()
-            .AddEntityFrameworkStores<AppDbContext>();
+            .AddEntityFrameworkStores<AppDbContext>()
+            .AddDefaultTokenProviders();
+        // Token providers (password reset) protect their tokens; the keys live beside the database.
+        services.AddDataProtection()
+            .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(Path.GetDirectoryName(dbPath)!, "dp-keys")));
 
         // ==================== سياق المحطة المحلية ====================
         services.AddSingleton<LocalStationContext>();

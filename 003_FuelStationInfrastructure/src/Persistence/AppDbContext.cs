@@ -118,7 +118,7 @@ public class AppDbContext(
                 Payload = op == "Delete" ? null
                     : System.Text.Json.JsonSerializer.Serialize(e.Entity, type, SyncJson.Options),
                 Seq = _sequenceProvider.Next(),
-                SyncStatus = Domain.Enums.SyncStatus.Local,
+                SyncStatus = Domain.Enums.SyncStatus.Pending,
                 CreatedAt = now,
                 UpdatedAt = now
             });

@@ -137,7 +137,7 @@ public sealed class SyncPushService : ISyncPushService
         // الصفوف المعلَّقة: كل ما في ChangeLog حالته ليست Confirmed
         // (Pending/Failed)، بترتيب Seq، بحدٍّ أقصى حجم الدفعة.
         var pending = await db.ChangeLogs
-            .Where(c => c.SyncStatus != SyncStatus.Confirmed)
+            .Where(c => c.SyncStatus != SyncStatus.Synced)
             .OrderBy(c => c.Seq)
             .Take(Math.Max(1, opts.BatchSize))
             .ToListAsync(ct);
@@ -243,7 +243,7 @@ public sealed class SyncPushService : ISyncPushService
             change.LastAttemptAt = attemptedAt;
             if (successIds.Contains(change.Id))
             {
-                change.SyncStatus = SyncStatus.Confirmed;
+                change.SyncStatus = SyncStatus.Synced;
                 change.ConfirmedAt = attemptedAt;
                 confirmedCount++;
             }
@@ -297,7 +297,7 @@ public sealed class SyncPushService : ISyncPushService
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         // This uses the same "not Confirmed" filter as the push query, so Failed rows are counted
         // as pending too.
-        return await db.ChangeLogs.CountAsync(c => c.SyncStatus != SyncStatus.Confirmed, ct);
+        return await db.ChangeLogs.CountAsync(c => c.SyncStatus != SyncStatus.Synced, ct);
     }
 
     /// <summary>
