@@ -55,10 +55,10 @@ public class GetCyclePreviewQueryHandler : IRequestHandler<GetCyclePreviewQuery,
         decimal totalDistributed = 0, totalSold = 0, totalFree = 0, fuelRevenue = 0;
         foreach (var ft in fuelTypes)
         {
-            // ToList forces the in-memory readings before summing; each reading adds Closing minus
-            // Opening, e.g. 1500 - 1200 = 300 liters.
+            // ToList forces the in-memory readings before summing; each closed reading adds Closing
+            // minus Opening, e.g. 1500 - 1200 = 300 liters; an open one (Closing 0) adds nothing.
             var dist = cycle.PumpReadings
-                .Where(r => r.Pump.Tank.FuelTypeId == ft.Id)
+                .Where(r => r.Pump.Tank.FuelTypeId == ft.Id && r.Closing > 0)
                 .ToList()
                 .Sum(r => r.Closing - r.Opening);
             var free = cycle.FreeLiters.Where(f => f.FuelTypeId == ft.Id).Sum(f => f.Liters);

@@ -33,15 +33,7 @@ public class RecordOpeningReadingCommandHandler : IRequestHandler<RecordOpeningR
 
     public async Task<Guid> Handle(RecordOpeningReadingCommand req, CancellationToken ct)
     {
-        // Only one session per pump and cycle may be open, meaning its ClosingDate is still null.
-        var alreadyOpen = await _db.PumpReadings.AnyAsync(
-            r => r.PumpId == req.PumpId && r.CycleId == req.CycleId && r.ClosingDate == null, ct);
-
-        // A second opening for the same pump and cycle is rejected until the current session is
-        // closed.
-        if (alreadyOpen)
-            throw new InvalidOperationException(
-                "يوجد جلسة مفتوحة لهذه المضخة. أغلق الجلسة الحالية قبل فتح جلسة جديدة.");
+        await EnsureNoOtherOpenSessionAsync(_db, req.PumpId, req.CycleId, Guid.Empty, ct);
 
         // The session is open until ClosingDate is set, so Closing holds 0 with no meaning until
         // then.
@@ -57,6 +49,20 @@ public class RecordOpeningReadingCommandHandler : IRequestHandler<RecordOpeningR
         _db.PumpReadings.Add(reading);
         await _db.SaveChangesAsync(ct);
         return reading.Id;
+    }
+
+    internal static async Task EnsureNoOtherOpenSessionAsync(
+        IAppDbContext db, Guid pumpId, Guid cycleId, Guid exceptId, CancellationToken ct)
+    {
+        // Only one session per pump and cycle may be open, meaning its ClosingDate is still null.
+        var alreadyOpen = await db.PumpReadings.AnyAsync(
+            r => r.PumpId == pumpId && r.CycleId == cycleId && r.ClosingDate == null && r.Id != exceptId, ct);
+
+        // A second opening for the same pump and cycle is rejected until the current session is
+        // closed.
+        if (alreadyOpen)
+            throw new InvalidOperationException(
+                "يوجد جلسة مفتوحة لهذه المضخة. أغلق الجلسة الحالية قبل فتح جلسة جديدة.");
     }
 }
 
@@ -96,16 +102,21 @@ public class RecordClosingReadingCommandHandler : IRequestHandler<RecordClosingR
             ?? throw new InvalidOperationException(
                 "لا توجد جلسة مفتوحة لهذه المضخة في هذه الدورة");
 
-        // Closing equal to Opening is accepted; for example, Opening 1200 allows Closing 1200 or
-        // more but not 1199.
-        if (req.Closing < reading.Opening)
-            throw new InvalidOperationException(
-                "قراءة الإغلاق لا يمكن أن تكون أقل من قراءة الفتح");
+        EnsureClosingNotBelowOpening(req.Closing, reading.Opening);
 
         // Setting ClosingDate closes the session, so a new opening can then be recorded for this
         // pump and cycle.
         reading.Closing = req.Closing;
         reading.ClosingDate = req.ClosingDate;
         await _db.SaveChangesAsync(ct);
+    }
+
+    // Closing equal to Opening is accepted; for example, Opening 1200 allows Closing 1200 or
+    // more but not 1199.
+    internal static void EnsureClosingNotBelowOpening(decimal closing, decimal opening)
+    {
+        if (closing < opening)
+            throw new InvalidOperationException(
+                "قراءة الإغلاق لا يمكن أن تكون أقل من قراءة الفتح");
     }
 }
