@@ -15,6 +15,5 @@ public sealed class SyncAgentOptions
     /// <summary>Zero or less means 30 seconds.</summary>
     public int IntervalSeconds { get; set; } = 30;
 
-    /// <summary>Zero or less means 200 rows.</summary>
     public int BatchSize { get; set; } = 200;
 }
