@@ -17,12 +17,12 @@ public class GetLastClosedCyclePricesQueryHandler
         GetLastClosedCyclePricesQuery req,
         CancellationToken ct)
     {
-        // Picks the closed cycle with the latest EndDate; if two share an EndDate, which one wins
-        // is not fixed by this query.
+        // Picks the closed cycle with the latest EndDate; of two closed the same day, the later
+        // created one.
         var lastClosed = await _db.AccountingCycles
             .Where(c => c.StationId == req.StationId
                      && c.Status == FuelStation.Domain.Enums.CycleStatus.Closed)
-            .OrderByDescending(c => c.EndDate)
+            .OrderByDescending(c => c.EndDate).ThenByDescending(c => c.CreatedAt)
             .Select(c => c.Id)
             .FirstOrDefaultAsync(ct);
 
