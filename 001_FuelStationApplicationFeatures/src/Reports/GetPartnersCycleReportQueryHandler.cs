@@ -30,10 +30,10 @@ public class GetPartnersCycleReportQueryHandler : IRequestHandler<GetPartnersCyc
         var rows = new List<PartnerCycleRow>();
         foreach (var partner in partners)
         {
-            // A distribution counts as earlier only when its cycle ended before this one started;
-            // an earlier cycle still open is dated today, so it is excluded.
-            var prev = allDist.Where(d => d.PartnerId == partner.Id
-                                       && (d.Cycle.EndDate ?? DateOnly.FromDateTime(DateTime.Today)) < cycle.StartDate).ToList();
+            // A distribution counts as earlier when its cycle, another one, ended on or before the day
+            // this one started (closing ends a cycle today and the next one opens today).
+            var prev = allDist.Where(d => d.PartnerId == partner.Id && d.CycleId != cycle.Id
+                                       && (d.Cycle.EndDate ?? DateOnly.FromDateTime(DateTime.Today)) <= cycle.StartDate).ToList();
             var prevTx = allTx.Where(t => t.PartnerId == partner.Id && t.Date < cycle.StartDate).ToList();
             var previousBalance = prev.Sum(d => d.Amount)
                 + prevTx.Sum(t => t.Type == Domain.Enums.PartnerTransactionType.Deposit ? t.Amount : -t.Amount);

@@ -48,7 +48,7 @@ public class GetPumpReadingsReportQueryHandler : IRequestHandler<GetPumpReadings
                 r.OpeningDate,
                 r.Closing,
                 r.ClosingDate,
-                r.Closing - r.Opening))
+                r.ClosingDate == null ? 0 : r.Closing - r.Opening))
             .ToListAsync(ct);
 
         return new PumpReadingsReportDto(

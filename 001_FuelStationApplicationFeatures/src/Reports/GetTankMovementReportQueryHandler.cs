@@ -18,15 +18,15 @@ public class GetTankMovementReportQueryHandler(IAppDbContext db) : IRequestHandl
         if (req.From.HasValue) purchasesQ = purchasesQ.Where(p => p.Date >= req.From.Value);
         if (req.To.HasValue)   purchasesQ = purchasesQ.Where(p => p.Date <= req.To.Value);
         var purchases = await purchasesQ
-            .Select(p => new TankMovementRow(TankMovementType.Purchase, "شراء", p.Date, p.FuelType.Name, p.Qty, $"{p.UnitCost:N3} د.ع/ل"))
+            .Select(p => new TankMovementRow(TankMovementType.Purchase, "شراء", p.Date, p.FuelType.Name, p.ReceivedQty, $"{p.UnitCost:N3} د.ع/ل"))
             .ToListAsync(ct);
 
-        var salesQ = db.PumpReadings.Where(r => r.Pump.Tank.StationId == req.StationId);
+        var salesQ = db.PumpReadings.Where(r => r.Pump.Tank.StationId == req.StationId && r.ClosingDate != null);
         if (req.FuelTypeId.HasValue) salesQ = salesQ.Where(r => r.Pump.Tank.FuelTypeId == req.FuelTypeId.Value);
         if (req.From.HasValue) salesQ = salesQ.Where(r => r.OpeningDate >= req.From.Value);
         if (req.To.HasValue)   salesQ = salesQ.Where(r => r.OpeningDate <= req.To.Value);
-        // Sold litres are the meter difference, for example closing 1250.5 minus opening 1000
-        // gives 250.5.
+        // Sold litres are the meter difference of closed sessions, for example closing 1250.5 minus
+        // opening 1000 gives 250.5; a session still open has sold nothing yet.
         var sales = await salesQ
             .Select(r => new TankMovementRow(
                 TankMovementType.Sale, "بيع",
@@ -36,10 +36,11 @@ public class GetTankMovementReportQueryHandler(IAppDbContext db) : IRequestHandl
                 $"عداد {r.Pump.Code}"))
             .ToListAsync(ct);
 
-        // Free rows are filtered by station and fuel type only and take the cycle's start date as
-        // their row date.
+        // Free rows take the cycle's start date as their row date, and the period filters on it.
         var freeQ = db.FreeLiters.Where(f => f.Cycle.StationId == req.StationId);
         if (req.FuelTypeId.HasValue) freeQ = freeQ.Where(f => f.FuelTypeId == req.FuelTypeId.Value);
+        if (req.From.HasValue) freeQ = freeQ.Where(f => f.Cycle.StartDate >= req.From.Value);
+        if (req.To.HasValue)   freeQ = freeQ.Where(f => f.Cycle.StartDate <= req.To.Value);
         var free = await freeQ
             .Select(f => new TankMovementRow(TankMovementType.Free, "مجاني", f.Cycle.StartDate, f.FuelType.Name, f.Liters, f.Reason))
             .ToListAsync(ct);

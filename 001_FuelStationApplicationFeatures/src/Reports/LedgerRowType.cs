@@ -12,4 +12,6 @@ public enum LedgerRowType
     Withdrawal,
     ClosingBalance,
     OpeningBalance,
+    SalesInvoice,
+    Settlement,
 }

@@ -22,6 +22,18 @@ public static partial class PdfReportService
  internal static IContainer RightHeaderCell6D(IContainer c) => c.Background(HeaderRowColor).Padding(6).AlignRight();
  internal static IContainer RightHeaderCell6E(IContainer c) => c.Background(HeaderRowColor).Padding(6).AlignRight();
  internal static IContainer RightHeaderCell5(IContainer c) => c.Background(HeaderRowColor).Padding(5).AlignRight();
+ /// <summary>
+ /// Cell styles the reports call by name: HH and HCell head a table, DC holds data (its row colour
+ /// comes before it or as bg), TC holds totals, C holds a ledger cell on the row colour.
+ /// </summary>
+ private static IContainer HH(IContainer c) => RightHeaderCell4(c);
+ private static IContainer HCell(IContainer c) => c.Background(HeaderRowColor).BorderBottom(1)
+     .BorderColor(Colors.Grey.Lighten2).Padding(6).AlignCenter();
+ private static IContainer DC(IContainer c) => c.BorderBottom(1).BorderColor(Colors.Grey.Lighten2).Padding(6).AlignCenter();
+ private static IContainer DC(IContainer c, Color bg) => DC(c.Background(bg));
+ private static IContainer TC(IContainer c) => c.Background(HeaderRowColor).BorderTop(1)
+     .BorderColor(AccentColor).Padding(6).AlignCenter();
+ private static IContainer C(IContainer c, Color bg) => c.Background(bg).Padding(4).AlignRight();
 }
 
 internal static class QuestPdfExtensions

@@ -127,7 +127,7 @@ public static partial class PdfReportService
         CycleType.Monthly    => "شهرية",
         CycleType.Quarterly  => "ربع سنوية",
         CycleType.SemiAnnual => "نصف سنوية",
-        CycleType.Annually   => "سنوية",
+        CycleType.Annual     => "سنوية",
         _                    => t.ToString()
     };
 }

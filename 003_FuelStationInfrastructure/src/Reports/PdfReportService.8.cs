@@ -1,4 +1,3 @@
-using FuelStation.Application.Features.Invoices;
 using FuelStation.Application.Features.Reports;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
@@ -75,8 +74,8 @@ public static partial class PdfReportService
                             // rather than failing.
                             string typeColor = row.MovementType switch
                             {
-                                TankMovementType.Incoming => GreenColor,
-                                TankMovementType.Sales => RedColor,
+                                TankMovementType.Purchase => GreenColor,
+                                TankMovementType.Sale => RedColor,
                                 TankMovementType.Free => AccentColor,
                                 _ => Colors.Black
                             };
