@@ -123,5 +123,13 @@ public class CloseCycleTests : IAsyncLifetime
         var nextPreview = await _station.Send(new GetCyclePreviewQuery(next));
         Assert.Equal((-50000m, 30000m, 30000m), (nextPreview.CarryForwardIn, nextPreview.NetProfit, nextPreview.DistributableProfit));
         Assert.Equal(30000m, Assert.Single(nextPreview.PartnerShares).Amount);
+
+        // Closed the same day as the loss: the later close is the previous cycle, the loss is settled.
+        await _station.Send(new CloseCycleCommand(next));
+        await _station.Send(new OpenNewCycleCommand(_station.StationId, CycleType.Daily, Today));
+        var third = await OpenCycleId();
+        Assert.Equal(0m, (await _station.Send(new GetCyclePreviewQuery(third))).CarryForwardIn);
+        await _station.Send(new CloseCycleCommand(third));
+        Assert.Equal(0m, (await _station.Send(new GetCycleProfitQuery(third)))!.CarryForwardIn);
     }
 }

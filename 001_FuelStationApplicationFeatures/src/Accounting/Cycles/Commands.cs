@@ -109,11 +109,11 @@ public class CloseCycleCommandHandler : IRequestHandler<CloseCycleCommand, Guid>
         decimal fuelShortageCost = cycle.Purchases.Sum(p => (p.Qty - p.ReceivedQty) * p.UnitCost);
 
         // The previous balance comes from the latest closed cycle of the same station that ended
-        // on or before this cycle's start; with none found it is zero, and only a negative
-        // remainder is ever stored in CarryForwardOut.
+        // on or before this cycle's start (of two that ended the same day, the one closed last);
+        // with none found it is zero, and only a negative remainder is ever stored in CarryForwardOut.
         decimal carryForwardIn =
             (await _db.CycleProfits.Where(p => p.Cycle.StationId == cycle.StationId && p.Cycle.Status == CycleStatus.Closed && p.Cycle.EndDate <= cycle.StartDate)
-                .OrderByDescending(p => p.Cycle.EndDate).FirstOrDefaultAsync(ct))?.CarryForwardOut ?? 0m;
+                .OrderByDescending(p => p.Cycle.EndDate).ThenByDescending(p => p.ClosedAt).FirstOrDefaultAsync(ct))?.CarryForwardOut ?? 0m;
 
         // FuelShortageCost is recorded but not subtracted here, since fuelPurchasesCost already
         // charges the full invoiced quantity, shortage included.

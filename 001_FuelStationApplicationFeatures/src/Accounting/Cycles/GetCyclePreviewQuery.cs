@@ -99,12 +99,13 @@ public class GetCyclePreviewQueryHandler : IRequestHandler<GetCyclePreviewQuery,
         var fuelShortageCost = cycle.Purchases.Sum(p => (p.Qty - p.ReceivedQty) * p.UnitCost);
 
         // Takes the latest closed cycle of the same station that ended on or before this one
-        // started; none gives a carry-forward of 0.
+        // started (of two that ended the same day, the one closed last); none gives a
+        // carry-forward of 0.
         var previousCycle = await _db.CycleProfits
             .Where(p => p.Cycle.StationId == cycle.StationId
                      && p.Cycle.Status == Domain.Enums.CycleStatus.Closed
                      && p.Cycle.EndDate <= cycle.StartDate)
-            .OrderByDescending(p => p.Cycle.EndDate)
+            .OrderByDescending(p => p.Cycle.EndDate).ThenByDescending(p => p.ClosedAt)
             .FirstOrDefaultAsync(ct);
         var carryForwardIn = previousCycle?.CarryForwardOut ?? 0m;
 
