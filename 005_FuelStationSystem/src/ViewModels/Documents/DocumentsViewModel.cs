@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,5 +1,4 @@
 using FuelStation.Application.Features.Fuel.PumpReadings;
-using FuelStation.Application.Features.Stations.Pumps;
 using FuelStationSystem.Common;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,3 +1,4 @@
+using System.IO;
 using FuelStation.Application.Features.Accounting.Cycles;
 using FuelStation.Application.Features.Accounting.Partners;
 using FuelStation.Domain.Enums;

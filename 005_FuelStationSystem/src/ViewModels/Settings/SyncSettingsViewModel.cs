@@ -219,7 +219,7 @@ public class SyncSettingsViewModel : ViewModelBase
         var s = _statusService.Current;
         switch (s.LastOutcome)
         {
-            case SyncOutcome.Succeeded:
+            case SyncOutcome.Success:
                 SyncStateKey = "Ok";
                 SyncStateText = s.LastSyncedCount > 0
                     ? $"تمت آخر مزامنة بنجاح — {s.LastSyncedCount} تغييراً مُرسَلاً."
@@ -231,7 +231,7 @@ public class SyncSettingsViewModel : ViewModelBase
                 SyncStateText = "فشلت آخر محاولة مزامنة.";
                 LastSyncError = s.LastErrorMessage ?? "";
                 break;
-            case SyncOutcome.DisabledByConfig:
+            case SyncOutcome.Disabled:
                 SyncStateKey = "Disabled";
                 SyncStateText = "المزامنة السحابية معطَّلة حالياً.";
                 LastSyncError = "";

@@ -1,0 +1,38 @@
+using System.IO;
+using System.Text.Json;
+
+namespace FuelStationSystem.Common;
+
+/// <summary>Password and lockout rules the settings page edits, kept in a local JSON file.</summary>
+public sealed class SecuritySettings
+{
+    private static string FilePath => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        "FuelStationSystem", "security.json");
+
+    public int PasswordMinLength { get; set; } = 8;
+    public bool RequireUppercase { get; set; } = true;
+    public bool RequireLowercase { get; set; } = true;
+    public bool RequireDigit { get; set; } = true;
+    public bool RequireSpecialChar { get; set; } = true;
+    public int MaxFailedAttempts { get; set; } = 5;
+    public int LockoutMinutes { get; set; } = 10;
+
+    /// <summary>The saved rules, or the defaults when no file exists or it cannot be read.</summary>
+    public static SecuritySettings Load()
+    {
+        try
+        {
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<SecuritySettings>(File.ReadAllText(FilePath)) ?? new();
+        }
+        catch (JsonException) { }
+        return new();
+    }
+
+    public void Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
+    }
+}

@@ -1,0 +1,3 @@
+namespace FuelStationSystem.Models.Update;
+
+public enum UpdateWindowResult { None, Later, Ignored }

@@ -1,0 +1,12 @@
+using FuelStationSystem.Models.Update;
+
+namespace FuelStationSystem.Services;
+
+public interface IUpdateCheckService
+{
+    string CurrentVersion { get; }
+    /// <summary>The releases' web page; empty when no repository is configured.</summary>
+    string RepositoryUrl { get; }
+    /// <summary>The latest release, or null when the release source cannot be reached.</summary>
+    Task<UpdateInfo?> GetLatestReleaseAsync(CancellationToken ct = default);
+}
