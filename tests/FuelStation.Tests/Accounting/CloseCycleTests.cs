@@ -24,9 +24,6 @@ public class CloseCycleTests : IAsyncLifetime
     public Task InitializeAsync() => _station.InitializeAsync();
     public Task DisposeAsync() => _station.DisposeAsync();
 
-    private async Task<Guid> OpenCycleId() =>
-        (await _station.Send(new GetCyclesQuery(_station.StationId))).First(c => c.Status == CycleStatus.Open).Id;
-
     private async Task<Guid> Pump(string code) => (await _station.Send(new GetPumpsQuery())).Single(p => p.Code == code).Id;
 
     /// <summary>A whole pump session as PumpReadingsViewModel saves it: opening, then closing.</summary>
@@ -46,7 +43,7 @@ public class CloseCycleTests : IAsyncLifetime
     [Fact]
     public async Task Preview_counts_every_entry_and_closing_writes_the_same_profit_and_shares_that_distribution_reads_back()
     {
-        var cycleId = await OpenCycleId();
+        var cycleId = await _station.CurrentCycleId();
         var petrol = (await _station.Send(new GetFuelTypesQuery())).Single(f => f.Name == "بنزين عادي").Id;
         var petrolTank = (await _station.Send(new GetTanksQuery(_station.StationId))).Single().Id;
         var diesel = await _station.Send(new CreateFuelTypeCommand("ديزل"));
@@ -101,7 +98,7 @@ public class CloseCycleTests : IAsyncLifetime
     [Fact]
     public async Task Closing_is_refused_while_a_pump_session_is_open_and_a_loss_carries_into_the_next_cycle_undistributed()
     {
-        var cycleId = await OpenCycleId();
+        var cycleId = await _station.CurrentCycleId();
         await Partner("أحمد", 100);
         var category = (await _station.Send(new GetExpenseCategoriesQuery())).First().Id;
         await _station.Send(new AddExpenseCommand(cycleId, category, 50000, Today, null));
@@ -118,7 +115,7 @@ public class CloseCycleTests : IAsyncLifetime
         Assert.Equal(-50000m, (await _station.Send(new GetCycleProfitQuery(cycleId)))!.CarryForwardOut);
 
         await _station.Send(new OpenNewCycleCommand(_station.StationId, CycleType.Monthly, Today));
-        var next = await OpenCycleId();
+        var next = await _station.CurrentCycleId();
         await _station.Send(new AddAdditionalIncomeCommand(next, "إيجار", 80000, Today));
         var nextPreview = await _station.Send(new GetCyclePreviewQuery(next));
         Assert.Equal((-50000m, 30000m, 30000m), (nextPreview.CarryForwardIn, nextPreview.NetProfit, nextPreview.DistributableProfit));
@@ -127,7 +124,7 @@ public class CloseCycleTests : IAsyncLifetime
         // Closed the same day as the loss: the later close is the previous cycle, the loss is settled.
         await _station.Send(new CloseCycleCommand(next));
         await _station.Send(new OpenNewCycleCommand(_station.StationId, CycleType.Daily, Today));
-        var third = await OpenCycleId();
+        var third = await _station.CurrentCycleId();
         Assert.Equal(0m, (await _station.Send(new GetCyclePreviewQuery(third))).CarryForwardIn);
         await _station.Send(new CloseCycleCommand(third));
         Assert.Equal(0m, (await _station.Send(new GetCycleProfitQuery(third)))!.CarryForwardIn);

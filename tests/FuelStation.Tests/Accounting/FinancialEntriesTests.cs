@@ -15,9 +15,6 @@ public class FinancialEntriesTests : IClassFixture<StationFixture>
 
     public FinancialEntriesTests(StationFixture station) => _station = station;
 
-    private async Task<Guid> OpenCycleId() =>
-        (await _station.Send(new GetCyclesQuery(_station.StationId))).First(c => c.Status == CycleStatus.Open).Id;
-
     [Fact]
     public async Task Employees_are_added_edited_and_listed()
     {
@@ -31,7 +28,7 @@ public class FinancialEntriesTests : IClassFixture<StationFixture>
     [Fact]
     public async Task Incomes_expenses_salaries_and_advances_are_added_edited_listed_and_deleted()
     {
-        var cycleId = await OpenCycleId();
+        var cycleId = await _station.CurrentCycleId();
         var categories = await _station.Send(new GetExpenseCategoriesQuery());
         var employee = await _station.Send(new AddEmployeeCommand("مصطفى", "عامل", 250000, Today));
         var other = await _station.Send(new AddEmployeeCommand("يوسف", "عامل", 250000, Today));

@@ -22,7 +22,6 @@ public class FuelJobsTests : IAsyncLifetime
     public Task InitializeAsync() => _station.InitializeAsync();
     public Task DisposeAsync() => _station.DisposeAsync();
 
-    private Task<Guid> CurrentCycle() => _station.Services.GetRequiredService<ICurrentCycleService>().GetCurrentCycleIdAsync();
     private async Task<FuelTypeDto> Petrol() => (await _station.Send(new GetFuelTypesQuery())).Single(f => f.Name == "بنزين عادي");
     private Task<List<TankDto>> Tanks() => _station.Send(new GetTanksQuery(_station.StationId));
 
@@ -73,7 +72,7 @@ public class FuelJobsTests : IAsyncLifetime
         Assert.Equal("د2", Assert.Single(await _station.Send(new GetPumpsQuery(tank))).Code);
 
         var read = (await _station.Send(new GetPumpsQuery(null))).First(p => p.Code == "ع1");
-        await _station.Send(new RecordOpeningReadingCommand(read.Id, await CurrentCycle(), 100, Today));
+        await _station.Send(new RecordOpeningReadingCommand(read.Id, await _station.CurrentCycleId(), 100, Today));
         await Assert.ThrowsAsync<InvalidOperationException>(() => _station.Send(new DeletePumpCommand(read.Id)));
 
         await _station.Send(new DeletePumpCommand(id));
@@ -83,7 +82,7 @@ public class FuelJobsTests : IAsyncLifetime
     [Fact]
     public async Task Fuel_prices_set_and_change_for_the_current_cycle_and_the_last_closed_cycle_prices_carry_forward()
     {
-        var cycle = await CurrentCycle();
+        var cycle = await _station.CurrentCycleId();
         var petrol = await Petrol();
         var diesel = await _station.Send(new CreateFuelTypeCommand("ديزل"));
         var seededPrice = Assert.Single(await _station.Send(new GetFuelPricesQuery(cycle)));
@@ -97,7 +96,7 @@ public class FuelJobsTests : IAsyncLifetime
 
         await _station.Send(new CloseCycleCommand(cycle));
         await _station.Send(new OpenNewCycleCommand(_station.StationId, CycleType.Monthly, Today));
-        var next = await CurrentCycle();
+        var next = await _station.CurrentCycleId();
         Assert.NotEqual(cycle, next);
         Assert.Empty(await _station.Send(new GetFuelPricesQuery(next)));
         var carried = await _station.Send(new GetLastClosedCyclePricesQuery(_station.StationId));
@@ -112,7 +111,7 @@ public class FuelJobsTests : IAsyncLifetime
     [Fact]
     public async Task Free_liters_record_update_delete_listed_for_the_cycle()
     {
-        var cycle = await CurrentCycle();
+        var cycle = await _station.CurrentCycleId();
         var petrol = await Petrol();
         var first = await _station.Send(new RecordFreeLitersCommand(petrol.Id, cycle, 20, 9000, "سيارة إسعاف"));
         var second = await _station.Send(new RecordFreeLitersCommand(petrol.Id, cycle, 5, 0, "ضيافة"));

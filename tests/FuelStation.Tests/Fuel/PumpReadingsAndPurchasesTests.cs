@@ -24,7 +24,7 @@ public class PumpReadingsAndPurchasesTests(StationFixture station) : IClassFixtu
         var tank = await station.Send(new CreateTankCommand(station.StationId, fuelType, 20000));
         var ids = new Guid[pumps];
         for (var i = 0; i < pumps; i++) ids[i] = await station.Send(new CreatePumpCommand(tank, $"{name}-{i + 1}"));
-        var cycle = await station.Services.GetRequiredService<ICurrentCycleService>().GetCurrentCycleIdAsync();
+        var cycle = await station.CurrentCycleId();
         return (fuelType, tank, cycle, ids);
     }
 

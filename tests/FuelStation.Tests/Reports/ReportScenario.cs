@@ -41,7 +41,7 @@ public sealed class ReportScenario : IAsyncLifetime
         await s.Send(new SetPartnerShareCommand(PartnerA, 60, T.AddDays(-40)));
         await s.Send(new SetPartnerShareCommand(partnerB, 40, T.AddDays(-40)));
 
-        FirstCycle = await CurrentCycle();
+        FirstCycle = await Station.CurrentCycleId();
         await s.Send(new UpdateCycleStartDateCommand(FirstCycle, T.AddDays(-40)));
         await s.Send(new AddFuelPurchaseCommand(fuel, tank, 2000, 300, T.AddDays(-35), FirstCycle, 1900, "نقص"));
         await Session(pump, FirstCycle, 1000, T.AddDays(-30), 2200, T.AddDays(-20));
@@ -57,12 +57,10 @@ public sealed class ReportScenario : IAsyncLifetime
         await s.Send(new CloseCycleCommand(SecondCycle));
 
         var open = await s.Send(new OpenNewCycleCommand(s.StationId, CycleType.Monthly, T));
-        await s.Send(new AddFuelPurchaseCommand(fuel, tank, 500, 320, T, await CurrentCycle()));
+        await s.Send(new AddFuelPurchaseCommand(fuel, tank, 500, 320, T, await Station.CurrentCycleId()));
         await s.Send(new RecordFreeLitersCommand(fuel, open, 50));
         await s.Send(new RecordOpeningReadingCommand(pump, open, 2500, T));
     }
-
-    private Task<Guid> CurrentCycle() => Station.Services.GetRequiredService<ICurrentCycleService>().GetCurrentCycleIdAsync();
 
     /// <summary>A meter session as PumpReadingsViewModel saves it: opening, then closing.</summary>
     private async Task Session(Guid pump, Guid cycle, decimal opening, DateOnly opened, decimal closing, DateOnly closed)

@@ -46,7 +46,7 @@ public class StationJobsTests : IAsyncLifetime
     [Fact]
     public async Task Dashboard_reads_the_current_cycle_and_each_tanks_stock()
     {
-        var cycleId = await _station.Services.GetRequiredService<ICurrentCycleService>().GetCurrentCycleIdAsync();
+        var cycleId = await _station.CurrentCycleId();
         var petrol = (await _station.Send(new GetFuelTypesQuery())).Single();
         var tank = (await _station.Send(new GetTanksQuery(_station.StationId))).Single();
         var pumps = await _station.Send(new GetPumpsQuery(tank.Id));

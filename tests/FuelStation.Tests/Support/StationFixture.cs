@@ -84,6 +84,9 @@ public sealed class StationFixture : IAsyncLifetime
         await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
     }
 
+    /// <summary>The station's open cycle, as the screens get it from ICurrentCycleService.</summary>
+    public Task<Guid> CurrentCycleId() => Services.GetRequiredService<ICurrentCycleService>().GetCurrentCycleIdAsync();
+
     /// <summary>Runs <paramref name="work"/> on a fresh AppDbContext.</summary>
     public async Task<T> Db<T>(Func<AppDbContext, Task<T>> work)
     {
