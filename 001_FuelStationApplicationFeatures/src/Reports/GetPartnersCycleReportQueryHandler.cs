@@ -17,24 +17,24 @@ public class GetPartnersCycleReportQueryHandler : IRequestHandler<GetPartnersCyc
     {
         var station = await _db.Stations.FirstAsync(s => s.Id == req.StationId, ct);
         var cycle = await _db.AccountingCycles.FirstAsync(c => c.Id == req.CycleId, ct);
-        // An open cycle (no EndDate) is treated as running up to today, so today's transactions
-        // count.
+        // An open cycle (no EndDate) is treated as running up to today.
         var cycleEnd = cycle.EndDate ?? DateOnly.FromDateTime(DateTime.Today);
 
         // Partners are loaded without a station filter, so each one gets a row, with zero amounts
         // where nothing matches.
         var partners = await _db.Partners.Include(p => p.Shares).ToListAsync(ct);
         var allDist = await _db.PartnerDistributions.Where(d => d.Cycle.StationId == req.StationId).Include(d => d.Cycle).ToListAsync(ct);
-        var allTx = await _db.PartnerTransactions.Where(t => t.Cycle.StationId == req.StationId).ToListAsync(ct);
+        var allTx = await _db.PartnerTransactions.Where(t => t.Cycle.StationId == req.StationId).Include(t => t.Cycle).ToListAsync(ct);
 
         var rows = new List<PartnerCycleRow>();
         foreach (var partner in partners)
         {
-            // A distribution counts as earlier when its cycle, another one, ended on or before the day
-            // this one started (closing ends a cycle today and the next one opens today).
+            // A distribution or transaction counts as earlier when its cycle, another one, ended on or
+            // before the day this one started (closing ends a cycle today and the next one opens today).
             var prev = allDist.Where(d => d.PartnerId == partner.Id && d.CycleId != cycle.Id
                                        && (d.Cycle.EndDate ?? DateOnly.FromDateTime(DateTime.Today)) <= cycle.StartDate).ToList();
-            var prevTx = allTx.Where(t => t.PartnerId == partner.Id && t.Date < cycle.StartDate).ToList();
+            var prevTx = allTx.Where(t => t.PartnerId == partner.Id && t.CycleId != cycle.Id
+                                       && (t.Cycle.EndDate ?? DateOnly.FromDateTime(DateTime.Today)) <= cycle.StartDate).ToList();
             var previousBalance = prev.Sum(d => d.Amount)
                 + prevTx.Sum(t => t.Type == Domain.Enums.PartnerTransactionType.Deposit ? t.Amount : -t.Amount);
 
@@ -47,7 +47,7 @@ public class GetPartnersCycleReportQueryHandler : IRequestHandler<GetPartnersCyc
                                   .OrderByDescending(s => s.FromDate).FirstOrDefault()?.Percent
                 ?? 0m;
 
-            var txs = allTx.Where(t => t.PartnerId == partner.Id && t.Date >= cycle.StartDate && t.Date <= cycleEnd).ToList();
+            var txs = allTx.Where(t => t.PartnerId == partner.Id && t.CycleId == cycle.Id).ToList();
             var deposits = txs.Where(t => t.Type == Domain.Enums.PartnerTransactionType.Deposit).Sum(t => t.Amount);
             var withdrawals = txs.Where(t => t.Type == Domain.Enums.PartnerTransactionType.Withdrawal).Sum(t => t.Amount);
             // Example: previous 1000 + profit 500 + deposits 200 - withdrawals 300 = final 1400.

@@ -37,6 +37,9 @@ public class ReportPdfTests(ReportScenario scenario) : IClassFixture<ReportScena
     [Fact]
     public async Task Partners_cycle_report_carries_the_previous_cycles_payout_into_the_previous_balance()
     {
+        // Cycle 1 closed on T; cycle 2's withdrawal, also dated T, is not cycle 1's.
+        var first = (await S.Send(new GetPartnersCycleReportQuery(scenario.FirstCycle, S.StationId))).Rows.Single(r => r.PartnerName == "شريك أ");
+        Assert.Equal((0m, 90000m, 5000m, 0m, 95000m), (first.PreviousBalance, first.CycleProfit, first.Deposits, first.Withdrawals, first.FinalBalance));
         var report = await S.Send(new GetPartnersCycleReportQuery(scenario.SecondCycle, S.StationId));
         var a = report.Rows.Single(r => r.PartnerName == "شريك أ");
         // previous: cycle 1's 90,000 (it closed the day cycle 2 opened) + the 5,000 deposit; then 135,000 profit − 10,000.
