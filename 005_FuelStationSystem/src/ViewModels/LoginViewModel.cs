@@ -140,9 +140,10 @@ public class LoginViewModel : ViewModelBase
             {
                 await userManager.AccessFailedAsync(user);
                 // AccessFailedAsync has already bumped AccessFailedCount. For example, with
-                // MaxFailedAccessAttempts 5 and a count of 3, the user sees 2 attempts left. A
-                // count at or above the limit means the account is now locked.
-                var remaining = userManager.Options.Lockout.MaxFailedAccessAttempts - user.AccessFailedCount;
+                // MaxFailedAccessAttempts 5 and a count of 3, the user sees 2 attempts left. At the
+                // limit it locks the account and resets the count to 0, so a locked user is told so.
+                var remaining = await userManager.IsLockedOutAsync(user) ? 0
+                    : userManager.Options.Lockout.MaxFailedAccessAttempts - user.AccessFailedCount;
                 ErrorMessage = remaining > 0
                     ? $"كلمة المرور غير صحيحة. متبقي {remaining} محاولة."
                     : "الحساب مقفل الآن. حاول لاحقاً.";
