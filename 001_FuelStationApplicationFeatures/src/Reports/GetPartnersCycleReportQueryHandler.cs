@@ -26,15 +26,16 @@ public class GetPartnersCycleReportQueryHandler : IRequestHandler<GetPartnersCyc
         var allDist = await _db.PartnerDistributions.Where(d => d.Cycle.StationId == req.StationId).Include(d => d.Cycle).ToListAsync(ct);
         var allTx = await _db.PartnerTransactions.Where(t => t.Cycle.StationId == req.StationId).Include(t => t.Cycle).ToListAsync(ct);
 
+        // A distribution or transaction counts as earlier when its cycle, another one, ended on or
+        // before the day this one started (closing ends a cycle today and the next one opens today).
+        bool Earlier(Domain.Entities.AccountingCycle other) =>
+            other.Id != cycle.Id && (other.EndDate ?? DateOnly.FromDateTime(DateTime.Today)) <= cycle.StartDate;
+
         var rows = new List<PartnerCycleRow>();
         foreach (var partner in partners)
         {
-            // A distribution or transaction counts as earlier when its cycle, another one, ended on or
-            // before the day this one started (closing ends a cycle today and the next one opens today).
-            var prev = allDist.Where(d => d.PartnerId == partner.Id && d.CycleId != cycle.Id
-                                       && (d.Cycle.EndDate ?? DateOnly.FromDateTime(DateTime.Today)) <= cycle.StartDate).ToList();
-            var prevTx = allTx.Where(t => t.PartnerId == partner.Id && t.CycleId != cycle.Id
-                                       && (t.Cycle.EndDate ?? DateOnly.FromDateTime(DateTime.Today)) <= cycle.StartDate).ToList();
+            var prev = allDist.Where(d => d.PartnerId == partner.Id && Earlier(d.Cycle)).ToList();
+            var prevTx = allTx.Where(t => t.PartnerId == partner.Id && Earlier(t.Cycle)).ToList();
             var previousBalance = prev.Sum(d => d.Amount)
                 + prevTx.Sum(t => t.Type == Domain.Enums.PartnerTransactionType.Deposit ? t.Amount : -t.Amount);
 
