@@ -54,19 +54,8 @@ public partial class App : global::System.Windows.Application
             {
                 services.AddApplication();
                 services.AddInfrastructureLocal(ctx.Configuration);
-                // The rules saved on the settings page (security.json) replace the defaults above,
-                // with the same mappings as SettingsViewModel.SaveSecurityAsync.
-                services.PostConfigure<IdentityOptions>(opts =>
-                {
-                    var sec = SecuritySettings.Load();
-                    opts.Password.RequiredLength = sec.PasswordMinLength;
-                    opts.Password.RequireUppercase = sec.RequireUppercase;
-                    opts.Password.RequireLowercase = sec.RequireLowercase;
-                    opts.Password.RequireDigit = sec.RequireDigit;
-                    opts.Password.RequireNonAlphanumeric = sec.RequireSpecialChar;
-                    opts.Lockout.MaxFailedAccessAttempts = sec.MaxFailedAttempts;
-                    opts.Lockout.DefaultLockoutTimeSpan = TimeSpan.FromMinutes(sec.LockoutMinutes);
-                });
+                // The rules saved on the settings page (security.json) replace the defaults above.
+                services.PostConfigure<IdentityOptions>(opts => SecuritySettings.Load().ApplyTo(opts));
 
                 // Named client used by the update checker; the 10-second timeout bounds how long a
                 // slow update check can take.

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using Microsoft.AspNetCore.Identity;
 
 namespace FuelStationSystem.Common;
 
@@ -28,6 +29,21 @@ public sealed class SecuritySettings
         }
         catch (JsonException) { }
         return new();
+    }
+
+    /// <summary>Sets Identity's password and lockout rules to these values.</summary>
+    public void ApplyTo(IdentityOptions options)
+    {
+        options.Password.RequiredLength = PasswordMinLength;
+        options.Password.RequireUppercase = RequireUppercase;
+        options.Password.RequireLowercase = RequireLowercase;
+        options.Password.RequireDigit = RequireDigit;
+        // RequireSpecialChar maps onto Identity's non-alphanumeric rule.
+        options.Password.RequireNonAlphanumeric = RequireSpecialChar;
+        options.Lockout.MaxFailedAccessAttempts = MaxFailedAttempts;
+        // Example: 10 minutes gives a lockout of 00:10:00. Zero minutes means accounts are
+        // locked for no time at all.
+        options.Lockout.DefaultLockoutTimeSpan = TimeSpan.FromMinutes(LockoutMinutes);
     }
 
     public void Save()

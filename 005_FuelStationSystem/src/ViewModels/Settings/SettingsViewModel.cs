@@ -220,16 +220,7 @@ public class SettingsViewModel : ViewModelBase
             // Whether other UserManager instances see them depends on how IdentityOptions is
             // registered.
             var um = scope.ServiceProvider.GetRequiredService<UserManager<FuelStation.Domain.Identity.AppUser>>();
-            um.Options.Password.RequiredLength = PasswordMinLength;
-            um.Options.Password.RequireUppercase = RequireUppercase;
-            um.Options.Password.RequireLowercase = RequireLowercase;
-            um.Options.Password.RequireDigit = RequireDigit;
-            // RequireSpecialChar maps onto Identity's non-alphanumeric rule.
-            um.Options.Password.RequireNonAlphanumeric = RequireSpecialChar;
-            um.Options.Lockout.MaxFailedAccessAttempts = MaxFailedAttempts;
-            // Example: 10 minutes gives a lockout of 00:10:00. Zero minutes means accounts are
-            // locked for no time at all.
-            um.Options.Lockout.DefaultLockoutTimeSpan = TimeSpan.FromMinutes(LockoutMinutes);
+            sec.ApplyTo(um.Options);
 
             SuccessMessage = "تم حفظ إعدادات الأمان بنجاح.";
             // Keeps the async signature for AsyncRelayCommand; nothing in this method is actually
