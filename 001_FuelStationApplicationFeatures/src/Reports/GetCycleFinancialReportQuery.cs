@@ -54,13 +54,13 @@ public class GetCycleFinancialReportQueryHandler : IRequestHandler<GetCycleFinan
         // An open-ended cycle falls back to the closing date of its profit row.
         var endDate = cycle.EndDate ?? DateOnly.FromDateTime(profit.ClosedAt);
 
-        // Cycle purchase qty vs received qty.
+        // Cycle purchase qty and delivery shortage (ordered minus received), as the DTO names them.
         var purchases = _db.FuelPurchases.Where(p => p.CycleId == cycle.Id);
         var purchaseRows = await purchases
             .Select(p => new { p.FuelTypeId, p.Qty, p.ReceivedQty, p.UnitCost })
             .ToListAsync(ct);
         var totalPurchased = purchaseRows.Sum(p => p.Qty);
-        var totalReceived = purchaseRows.Sum(p => p.Qty - p.ReceivedQty);
+        var totalShortage = purchaseRows.Sum(p => p.Qty - p.ReceivedQty);
 
         // Ordering by name fixes the print order of the per-grade rows.
         var fuelTypes = await _db.FuelTypes.OrderBy(f => f.Name).ToListAsync(ct);
@@ -83,7 +83,7 @@ public class GetCycleFinancialReportQueryHandler : IRequestHandler<GetCycleFinan
 
             var typePurchases = purchaseRows.Where(p => p.FuelTypeId == ft.Id).ToList();
             var purchasedQty = typePurchases.Sum(p => p.Qty);
-            var receivedQty = typePurchases.Sum(p => p.Qty - p.ReceivedQty);
+            var shortageQty = typePurchases.Sum(p => p.Qty - p.ReceivedQty);
             var purchaseCost = typePurchases.Sum(p => p.Qty * p.UnitCost);
             // Quantity-weighted average, e.g. 1000 L at 2.00 plus 500 L at 2.30 gives 3150 / 1500
             // = 2.10; zero when nothing was bought, avoiding division by zero.
@@ -93,7 +93,7 @@ public class GetCycleFinancialReportQueryHandler : IRequestHandler<GetCycleFinan
             if (dispensed > 0 || free > 0 || sold > 0 || purchasedQty > 0)
             {
                 rows.Add(new FuelTypeFinancialRow(
-                    ft.Name, purchasedQty, receivedQty, avgUnitCost, dispensed, free, sold, sellPrice,
+                    ft.Name, purchasedQty, shortageQty, avgUnitCost, dispensed, free, sold, sellPrice,
                     manualRevenue, purchaseCost, manualRevenue - purchaseCost));
             }
         }
@@ -106,6 +106,6 @@ public class GetCycleFinancialReportQueryHandler : IRequestHandler<GetCycleFinan
             profit.Expenses, profit.Salaries, profit.Advances, profit.FuelPurchasesCost,
             profit.FuelShortageCost, totalExpenses,
             profit.CarryForwardIn, profit.NetProfit, profit.CarryForwardOut,
-            profit.DistributableProfit, profit.ClosedAt, partners, totalPurchased, totalReceived, rows);
+            profit.DistributableProfit, profit.ClosedAt, partners, totalPurchased, totalShortage, rows);
     }
 }

@@ -34,7 +34,8 @@ public class DeleteUserCommandHandler : IRequestHandler<DeleteUserCommand>
             throw new InvalidOperationException("لا يمكن حذف حساب مدير النظام الرئيسي.");
         }
 
-        // The IdentityResult returned here is not inspected.
-        await _um.DeleteAsync(user);
+        var result = await _um.DeleteAsync(user);
+        if (!result.Succeeded)
+            throw new InvalidOperationException(string.Join(" | ", result.Errors.Select(e => e.Description)));
     }
 }

@@ -47,13 +47,17 @@ public class UpdateUserCommandHandler : IRequestHandler<UpdateUserCommand>
         // exactly that role. A blank role leaves the user with none.
         if (currentRoles.Any())
         {
-            await _um.RemoveFromRolesAsync(user, currentRoles);
+            var removed = await _um.RemoveFromRolesAsync(user, currentRoles);
+            if (!removed.Succeeded)
+                throw new InvalidOperationException(string.Join(" | ", removed.Errors.Select(e => e.Description)));
         }
         
-        // The results of the role removal and role addition are not inspected.
+        // A failed role removal or addition throws, as a failed update does.
         if (!string.IsNullOrWhiteSpace(req.Role))
         {
-            await _um.AddToRoleAsync(user, req.Role);
+            var added = await _um.AddToRoleAsync(user, req.Role);
+            if (!added.Succeeded)
+                throw new InvalidOperationException(string.Join(" | ", added.Errors.Select(e => e.Description)));
         }
     }
 }

@@ -31,9 +31,12 @@ public class FuelJobsTests : IAsyncLifetime
         var id = await _station.Send(new CreateFuelTypeCommand(" ديزل "));
         Assert.Contains(new FuelTypeDto(id, "ديزل"), await _station.Send(new GetFuelTypesQuery()));
         await Assert.ThrowsAsync<ValidationException>(() => _station.Send(new CreateFuelTypeCommand("ديزل")));
+        await Assert.ThrowsAsync<ValidationException>(() => _station.Send(new CreateFuelTypeCommand(null!)));
 
         await _station.Send(new UpdateFuelTypeCommand(id, "ديزل ممتاز"));
         Assert.Contains(new FuelTypeDto(id, "ديزل ممتاز"), await _station.Send(new GetFuelTypesQuery()));
+        await _station.Send(new UpdateFuelTypeCommand(id, "ديزل ممتاز"));
+        await Assert.ThrowsAsync<ValidationException>(() => _station.Send(new UpdateFuelTypeCommand(id, " بنزين عادي ")));
 
         await _station.Send(new DeleteFuelTypeCommand(id));
         Assert.DoesNotContain(await _station.Send(new GetFuelTypesQuery()), f => f.Id == id);
@@ -70,6 +73,8 @@ public class FuelJobsTests : IAsyncLifetime
 
         await _station.Send(new UpdatePumpCommand(id, "د2"));
         Assert.Equal("د2", Assert.Single(await _station.Send(new GetPumpsQuery(tank))).Code);
+        await _station.Send(new UpdatePumpCommand(id, "د2"));
+        await Assert.ThrowsAsync<ValidationException>(() => _station.Send(new UpdatePumpCommand(id, " ع1 ")));
 
         var read = (await _station.Send(new GetPumpsQuery(null))).First(p => p.Code == "ع1");
         await _station.Send(new RecordOpeningReadingCommand(read.Id, await _station.CurrentCycleId(), 100, Today));

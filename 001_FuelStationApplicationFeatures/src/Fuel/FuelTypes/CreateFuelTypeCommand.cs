@@ -21,7 +21,7 @@ public class CreateFuelTypeCommandValidator : AbstractValidator<CreateFuelTypeCo
     public CreateFuelTypeCommandValidator(IAppDbContext db)
     {
         _db = db;
-        RuleFor(x => x.Name)
+        RuleFor(x => x.Name).Cascade(CascadeMode.Stop)
             .NotEmpty().WithMessage("اسم نوع الوقود مطلوب")
             .MaximumLength(100)
             .MustAsync(BeUniqueName).WithMessage("نوع الوقود هذا موجود مسبقاً");

@@ -13,12 +13,18 @@ public record UpdateFuelTypeCommand(Guid Id, string Name)
 
 public class UpdateFuelTypeCommandValidator : AbstractValidator<UpdateFuelTypeCommand>
 {
+    private readonly IAppDbContext _db;
+
     /// <summary>
-    /// Only emptiness and a 100-character length are checked here; the uniqueness rule used on
-    /// create is not applied to renames.
+    /// Renames take the uniqueness rule used on create, skipping the fuel type being renamed.
     /// </summary>
-    public UpdateFuelTypeCommandValidator() =>
-        RuleFor(x => x.Name).NotEmpty().MaximumLength(100);
+    public UpdateFuelTypeCommandValidator(IAppDbContext db)
+    {
+        _db = db;
+        RuleFor(x => x.Name).Cascade(CascadeMode.Stop).NotEmpty().MaximumLength(100)
+            .MustAsync((cmd, name, ct) => _db.FuelTypes.AllAsync(ft => ft.Id == cmd.Id || ft.Name != name.Trim(), ct))
+            .WithMessage("نوع الوقود هذا موجود مسبقاً");
+    }
 }
 
 public class UpdateFuelTypeCommandHandler : IRequestHandler<UpdateFuelTypeCommand>

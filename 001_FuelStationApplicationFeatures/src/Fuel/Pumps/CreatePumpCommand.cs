@@ -17,7 +17,7 @@ public class CreatePumpCommandValidator : AbstractValidator<CreatePumpCommand>
     public CreatePumpCommandValidator(IAppDbContext db)
     {
         _db = db;
-        RuleFor(x => x.Code).NotEmpty().WithMessage("كود المضخّة مطلوب").MaximumLength(50)
+        RuleFor(x => x.Code).Cascade(CascadeMode.Stop).NotEmpty().WithMessage("كود المضخّة مطلوب").MaximumLength(50)
             .MustAsync(BeUniqueCode).WithMessage("كود المضخّة موجود مسبقاً");
         RuleFor(x => x.TankId).NotEmpty();
     }

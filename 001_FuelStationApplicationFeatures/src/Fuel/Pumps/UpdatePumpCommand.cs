@@ -12,10 +12,15 @@ public record UpdatePumpCommand(Guid Id, string Code)
 
 public class UpdatePumpCommandValidator : AbstractValidator<UpdatePumpCommand>
 {
-    public UpdatePumpCommandValidator()
+    private readonly IAppDbContext _db;
+    public UpdatePumpCommandValidator(IAppDbContext db)
     {
-        // This validator checks only presence and a maximum of 50 characters.
-        RuleFor(x => x.Code).NotEmpty().MaximumLength(50);
+        _db = db;
+        // Presence, at most 50 characters, and the trimmed code unique among the other pumps, as
+        // on creation.
+        RuleFor(x => x.Code).Cascade(CascadeMode.Stop).NotEmpty().MaximumLength(50)
+            .MustAsync((cmd, code, ct) => _db.Pumps.AllAsync(p => p.Id == cmd.Id || p.Code != code.Trim(), ct))
+            .WithMessage("كود المضخّة موجود مسبقاً");
     }
 }
 
