@@ -114,9 +114,11 @@ public sealed class ModuleLoader
         }
 
         // خطوة ٢: بصمة الملف
-        var actualSha = PluginSignatureService.ComputeFileSha256(dllPath);
-        // Hashing the file on disk ties the signed manifest to these exact bytes; the hex compare
-        // ignores case because ComputeFileSha256 emits lowercase.
+        // The file is read once: these bytes are hashed and the same bytes are loaded below, so
+        // the signed manifest is tied to exactly what runs. The hex compare ignores case because
+        // the hash is written in lowercase.
+        var dllBytes = File.ReadAllBytes(dllPath);
+        var actualSha = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(dllBytes));
         if (!string.Equals(actualSha, pkg.FileSha256, StringComparison.OrdinalIgnoreCase))
         {
             Reject(fileName, "بصمة الملف الفعلية لا تطابق ما وُقِّع عليه — قد يكون الملف استُبدل بعد التوقيع.", pkg.PublisherId, pkg.Id, pkg.Version);
@@ -134,7 +136,7 @@ public sealed class ModuleLoader
         var ctx = new System.Runtime.Loader.AssemblyLoadContext(
             System.IO.Path.GetFileNameWithoutExtension(dllPath), isCollectible: true);
 
-        var asm = ctx.LoadFromAssemblyPath(dllPath);
+        var asm = ctx.LoadFromStream(new MemoryStream(dllBytes));
         var moduleTypes = asm.GetExportedTypes()
             .Where(t => !t.IsAbstract && typeof(IModule).IsAssignableFrom(t));
 
@@ -163,7 +165,7 @@ public sealed class ModuleLoader
         }
 
         // A file with no matching IModule type, or where every type was rejected, gets no accepted
-        // audit entry.
+        // audit entry, and its load context is unloaded.
         if (anyLoaded)
         {
             _audit.Add(new PluginLoadAuditEntry
@@ -176,6 +178,7 @@ public sealed class ModuleLoader
                 Version = pkg.Version
             });
         }
+        else ctx.Unload();
     }
 
     // مسار الإضافات بلا توقيع: يُقبل فقط في وضع التطوير وللإضافات المُعلَّمة IsFirstParty.

@@ -103,9 +103,8 @@ public sealed class PluginTrustStore
     {
         try
         {
-            // Creates the parent folder if needed; this throws when the path has no directory
-            // part, and that error is only logged.
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_trustListPath)!);
+            // Creates the parent folder if needed; a bare file name resolves to the current folder.
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(_trustListPath))!);
             var json = JsonSerializer.Serialize(_extraPublishers,
                 new JsonSerializerOptions { WriteIndented = true });
             // A failed save is only logged, so the change stays in memory but is lost on restart.

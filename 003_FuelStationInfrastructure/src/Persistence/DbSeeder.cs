@@ -74,7 +74,7 @@ public static class DbSeeder
         UserManager<AppUser> userManager,
         RoleManager<AppRole> roleManager,
         ILogger logger,
-        string adminPassword = "Admin@123456")
+        string adminPassword)
     {
         // EnsureCreated builds the schema only when the database has no tables. An older existing
         // database is left as it is, which is why the Ensure*Schema steps below add missing

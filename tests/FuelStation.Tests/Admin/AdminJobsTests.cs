@@ -121,5 +121,14 @@ public class AdminJobsTests : IAsyncLifetime
         reread = new PluginTrustStore(path, NullLogger<PluginTrustStore>.Instance);
         Assert.True(Assert.Single(reread.ListExtraPublishers()).Revoked);
         Assert.False(reread.TryGetTrusted("acme", out _));
+
+        var bare = $"trust-{Guid.NewGuid():N}.json";
+        try
+        {
+            new PluginTrustStore(bare, NullLogger<PluginTrustStore>.Instance)
+                .AddOrUpdatePublisher(new TrustedPublisher { PublisherId = "acme", Name = "أكمي", PublicKeyPem = pem });
+            Assert.True(new PluginTrustStore(bare, NullLogger<PluginTrustStore>.Instance).TryGetTrusted("acme", out _));
+        }
+        finally { File.Delete(bare); }
     }
 }

@@ -7,8 +7,8 @@ namespace FuelStation.Infrastructure.Persistence.Master;
 /// <summary>
 /// Idempotent master-DB bootstrap: ensures the SaaS roles (SaasAdmin and SaasViewer)
 /// exist and — on first setup — that a SaasAdmin account exists WITHOUT any
-/// station tenant. The default password is temporary; the operator must change it
-/// on first login.
+/// station tenant. The caller supplies its first password, which is temporary; the
+/// operator must change it on first login.
 /// </summary>
 public static class MasterDbSeeder
 {
@@ -19,7 +19,7 @@ public static class MasterDbSeeder
         UserManager<AppUser> userManager,
         RoleManager<AppRole> roleManager,
         ILogger logger,
-        string adminPassword = "ChangeMe@123456")
+        string adminPassword)
     {
         // Each step checks before it creates, so the seeder can run at every startup without
         // making duplicates.

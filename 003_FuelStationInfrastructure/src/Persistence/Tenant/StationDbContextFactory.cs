@@ -61,12 +61,21 @@ public sealed class StationDbContextFactory : IStationDbContextFactory
         {
             // The schema is only checked when the database is reachable. An unreachable station is
             // not cached, so it is retried on the next request, and the context is still returned.
-            if (await db.Database.CanConnectAsync(ct))
+            // If the check or the DDL throws, the context is disposed before the error goes on.
+            try
             {
-                await EnsureNewTablesAsync(db, ct);
-                // The station is marked only after the DDL has succeeded. Two first requests
-                // running at the same time may both run it, which the IF guards tolerate.
-                SchemaVerifiedStations[stationId] = true;
+                if (await db.Database.CanConnectAsync(ct))
+                {
+                    await EnsureNewTablesAsync(db, ct);
+                    // The station is marked only after the DDL has succeeded. Two first requests
+                    // running at the same time may both run it, which the IF guards tolerate.
+                    SchemaVerifiedStations[stationId] = true;
+                }
+            }
+            catch
+            {
+                await db.DisposeAsync();
+                throw;
             }
         }
 
