@@ -143,7 +143,7 @@ public partial class App : global::System.Windows.Application
             logoutRequested = false;
 
             // --- نافذة تسجيل الدخول ---
-            var loginScope = scopeFactory.CreateScope();
+            using var loginScope = scopeFactory.CreateScope();
             var loginVm = loginScope.ServiceProvider.GetRequiredService<LoginViewModel>();
             var loginWindow = new LoginWindow { DataContext = loginVm };
             bool loginSuccess = false;

@@ -175,7 +175,7 @@ public class LoginViewModel : ViewModelBase
         try
         {
             if (!File.Exists(CredPath)) return;
-            var doc = JsonDocument.Parse(File.ReadAllText(CredPath));
+            using var doc = JsonDocument.Parse(File.ReadAllText(CredPath));
             Username     = doc.RootElement.GetProperty("u").GetString() ?? "";
             // The decoded password goes into SavedPassword, not Password, so the view decides
             // whether to fill it in.

@@ -61,10 +61,12 @@ public class DistributionViewModel : ViewModelBase
         if (SelectedCycle is null) return;
         using var scope = _scopeFactory.CreateScope();
         var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
-        // Profit and shares are requested one after the other over the same scoped mediator, and
-        // the shares are swapped in only after both requests have returned.
-        Profit = await mediator.Send(new GetCycleProfitQuery(SelectedCycle.Id));
-        var data = await mediator.Send(new GetPartnerDistributionsQuery(SelectedCycle.Id));
+        // Profit and shares are requested one after the other over the same scoped mediator, both
+        // for the cycle chosen when the load began, and the shares are swapped in only after both
+        // requests have returned.
+        var cycleId = SelectedCycle.Id;
+        Profit = await mediator.Send(new GetCycleProfitQuery(cycleId));
+        var data = await mediator.Send(new GetPartnerDistributionsQuery(cycleId));
         Distributions.Clear();
         foreach (var d in data) Distributions.Add(d);
     }

@@ -145,10 +145,10 @@ public class RolesViewModel : ViewModelBase
             }
 
             await db.SaveChangesAsync();
-            SuccessMessage = "تم حفظ صلاحيات الدور بنجاح.";
             // Reloading reselects the role, which rebuilds the checkboxes from the stored state
-            // and clears the messages, including the success text just set.
+            // and clears the messages, so the success text is set after it.
             await LoadAsync();
+            SuccessMessage = "تم حفظ صلاحيات الدور بنجاح.";
         }
         catch (Exception ex)
         {

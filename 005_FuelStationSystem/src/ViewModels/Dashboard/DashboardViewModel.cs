@@ -125,7 +125,7 @@ public class DashboardViewModel : ViewModelBase
 
             // إجمالي اللترات المجانية
             var free = await db.FreeLiters
-                .Where(f => f.FuelTypeId == ft.Id)
+                .Where(f => f.Cycle.StationId == stationId && f.FuelTypeId == ft.Id)
                 .SumAsync(f => (decimal?)f.Liters) ?? 0;
 
             TankCards.Add(new TankCardRow

@@ -76,7 +76,7 @@ public class DocumentsViewModel : ViewModelBase
     public DocumentDto? SelectedDoc
     {
         get => _selectedDoc;
-        set => SetProperty(ref _selectedDoc, value);
+        set { SetProperty(ref _selectedDoc, value); DeleteCommand.RaiseCanExecuteChanged(); OpenFileCommand.RaiseCanExecuteChanged(); }
     }
 
     public DocumentsViewModel(

@@ -164,7 +164,8 @@ public class PumpReadingsViewModel : ViewModelBase
                          && r.Closing > 0)
                 .SumAsync(r => (decimal?)(r.Closing - r.Opening)) ?? 0m;
 
-            RemainingInTank = received - closedOut;
+            // A later fuel-type change started its own query; this older result is dropped.
+            if (_selectedFuelType?.Id == fuelTypeId) RemainingInTank = received - closedOut;
         }
         catch
         {
@@ -324,13 +325,14 @@ public class PumpReadingsViewModel : ViewModelBase
     {
         ErrorMessage = SuccessMessage = string.Empty;
 
-        // Checks run over the visible rows only. A closing of 0 means no closing was entered, so
-        // that row is not checked.
-        var missingDates = Rows.Where(r => r.Closing > 0 && r.ClosingDate is null).ToList();
+        // Checks and saves cover the rows of every fuel type, visible or not, so sessions entered
+        // under another fuel type are not lost by the reload. A closing of 0 means no closing was
+        // entered, so that row is not checked.
+        var missingDates = _allRows.Where(r => r.Closing > 0 && r.ClosingDate is null).ToList();
         if (missingDates.Count > 0)
         { ErrorMessage = "يجب إدخال تاريخ الإغلاق: " + string.Join("، ", missingDates.Select(r => r.PumpCode)); return; }
 
-        var invalid = Rows.Where(r => r.Closing > 0 && r.Closing < r.Opening).ToList();
+        var invalid = _allRows.Where(r => r.Closing > 0 && r.Closing < r.Opening).ToList();
         if (invalid.Count > 0)
         { ErrorMessage = "قراءة الإغلاق أقل من الفتح: " + string.Join("، ", invalid.Select(r => r.PumpCode)); return; }
 
@@ -340,7 +342,7 @@ public class PumpReadingsViewModel : ViewModelBase
 
         // Each row is saved separately. One row failing is recorded and does not stop the rest, so
         // a save can partly succeed.
-        foreach (var row in Rows)
+        foreach (var row in _allRows)
         {
             try
             {
@@ -364,7 +366,7 @@ public class PumpReadingsViewModel : ViewModelBase
         }
 
         if (errors.Length > 0) ErrorMessage = errors.ToString();
-        else SuccessMessage = $"تم حفظ جلسات ({_selectedFuelType?.Name}) بنجاح";
+        else SuccessMessage = "تم حفظ الجلسات بنجاح";
         // Reloading replaces every row with what is stored. New rows that failed to save are
         // dropped.
         await LoadAsync();

@@ -24,12 +24,20 @@ public class PumpsViewModel : ViewModelBase
     public ObservableCollection<TankDto> Tanks { get; } = new();
 
     private TankDto? _filterTank;
+    /// <summary>True while LoadAsync refills Tanks, whose clearing empties the filter box.</summary>
+    private bool _refillingTanks;
     /// <summary>
-    /// Changing the filter reloads immediately; the returned task is not awaited, so a reload may
-    /// still be running when the next one starts. A null filter passes a null tank id to the pumps
-    /// query.
+    /// Changing the filter reloads immediately, and a failed reload is shown in ErrorMessage. A
+    /// reload may still be running when the next one starts; only the one for the current filter
+    /// fills the list. A null filter passes a null tank id to the pumps query.
     /// </summary>
-    public TankDto? FilterTank { get => _filterTank; set { if (SetProperty(ref _filterTank, value)) LoadAsync(); } }
+    public TankDto? FilterTank { get => _filterTank; set { if (SetProperty(ref _filterTank, value) && !_refillingTanks) ReloadForFilterAsync(); } }
+
+    private async void ReloadForFilterAsync()
+    {
+        try { await LoadAsync(); }
+        catch (Exception ex) { ErrorMessage = DescribeError(ex); }
+    }
 
     private PumpDto? _selected;
     public PumpDto? Selected
@@ -90,11 +98,20 @@ public class PumpsViewModel : ViewModelBase
 
         // Tanks are reloaded before pumps so the tank pick list reflects the station even when the
         // pump query fails.
+        var filterId = _filterTank?.Id;
         var tanks = await mediator.Send(new GetTanksQuery(_stationContext.StationId));
+        // Refilling would clear the filter box and start another reload, so the chosen tank is
+        // put back without one.
+        _refillingTanks = true;
         Tanks.Clear();
         foreach (var t in tanks) Tanks.Add(t);
+        _filterTank = Tanks.FirstOrDefault(t => t.Id == filterId);
+        _refillingTanks = false;
+        OnPropertyChanged(nameof(FilterTank));
 
-        var pumps = await mediator.Send(new GetPumpsQuery(_filterTank?.Id));
+        var pumps = await mediator.Send(new GetPumpsQuery(filterId));
+        // A later filter change started its own reload; this older result is dropped.
+        if (filterId != _filterTank?.Id) return;
         Items.Clear();
         foreach (var p in pumps) Items.Add(p);
     }

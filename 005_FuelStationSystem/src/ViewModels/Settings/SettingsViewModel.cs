@@ -152,17 +152,17 @@ public class SettingsViewModel : ViewModelBase
         using var scope = _scopeFactory.CreateScope();
         var med = scope.ServiceProvider.GetRequiredService<IMediator>();
         var s = await med.Send(new GetStationSettingQuery(_stationCtx.StationId));
-        // With no station settings the method returns before the security and sync fields are
-        // loaded, so they keep their defaults as well.
-        if (s is null) return;
+        // With no station settings the station fields keep their defaults; the security and sync
+        // fields are loaded either way.
+        if (s is not null)
+        {
+            StationName = s.Name;
+            Currency = s.Currency;
+            CycleType = s.CycleType;
+            DeductAdvancesFromProfit = s.DeductAdvancesFromProfit;
+        }
 
-        StationName = s.Name;
-        Currency = s.Currency;
-        CycleType = s.CycleType;
-        DeductAdvancesFromProfit = s.DeductAdvancesFromProfit;
-
-        // Security settings come from their own local store, not from the mediator query, and are
-        // loaded only after the station row is found.
+        // Security settings come from their own local store, not from the mediator query.
         var sec = SecuritySettings.Load();
         PasswordMinLength = sec.PasswordMinLength;
         RequireUppercase = sec.RequireUppercase;

@@ -193,6 +193,10 @@ public class StationStatusViewModel : ViewModelBase
     {
         ErrorMessage = SuccessMessage = "";
         TimeOnly? autoOffTime = TimeOnly.TryParse(row.AutoOffTimeText, CultureInfo.InvariantCulture, out var t) ? t : null;
+        // A time that was typed but can't be read is refused; only an empty box cancels the
+        // schedule.
+        if (autoOffTime is null && !string.IsNullOrWhiteSpace(row.AutoOffTimeText))
+        { ErrorMessage = "صيغة الوقت غير صحيحة، استخدم HH:mm."; return; }
         try
         {
             using var scope = _scopeFactory.CreateScope();
@@ -212,6 +216,10 @@ public class StationStatusViewModel : ViewModelBase
     {
         TimeOnly? open  = TimeOnly.TryParse(OpeningTimeText, CultureInfo.InvariantCulture, out var o) ? o : null;
         TimeOnly? close = TimeOnly.TryParse(ClosingTimeText, CultureInfo.InvariantCulture, out var c) ? c : null;
+        // A time that was typed but can't be read is refused, so the stored hours are not erased;
+        // an empty box clears them.
+        if ((open is null && !string.IsNullOrWhiteSpace(OpeningTimeText)) || (close is null && !string.IsNullOrWhiteSpace(ClosingTimeText)))
+            throw new InvalidOperationException("صيغة وقت الدوام غير صحيحة، استخدم HH:mm.");
         return (open, close);
     }
 
@@ -219,6 +227,11 @@ public class StationStatusViewModel : ViewModelBase
     {
         double? lat = double.TryParse(LatitudeText, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var la) ? la : null;
         double? lng = double.TryParse(LongitudeText, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var lo) ? lo : null;
+        // A coordinate that can't be read or lies outside ±90 / ±180 is refused; an empty box
+        // clears it.
+        if ((lat is null && !string.IsNullOrWhiteSpace(LatitudeText)) || (lng is null && !string.IsNullOrWhiteSpace(LongitudeText))
+            || lat is < -90 or > 90 || lng is < -180 or > 180)
+            throw new InvalidOperationException("الإحداثيات غير صحيحة: خط العرض بين -90 و 90 وخط الطول بين -180 و 180.");
         return (lat, lng);
     }
 }
