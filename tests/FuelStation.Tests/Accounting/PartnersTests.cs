@@ -42,6 +42,7 @@ public class PartnersTests : IClassFixture<StationFixture>
         var txId = await _station.Send(new AddPartnerTransactionCommand(cycleId, partnerId, PartnerTransactionType.Withdrawal, 500, Today, "سحب نقدي"));
         var tx = Assert.Single(await _station.Send(new GetPartnerTransactionsQuery(cycleId)), t => t.Id == txId);
         Assert.Equal(("خالد", PartnerTransactionType.Withdrawal, "سحب", 500m, "سحب نقدي"), (tx.PartnerName, tx.Type, tx.TypeLabel, tx.Amount, tx.Notes));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _station.Send(new DeletePartnerCommand(partnerId)));
 
         await _station.Send(new UpdatePartnerTransactionCommand(txId, partnerId, PartnerTransactionType.Deposit, 750, Today.AddDays(-1), null));
         tx = Assert.Single(await _station.Send(new GetPartnerTransactionsQuery(cycleId)), t => t.Id == txId);

@@ -87,6 +87,12 @@ public class DeletePartnerCommandHandler : IRequestHandler<DeletePartnerCommand>
         if (e.Shares.Count > 0)
             throw new InvalidOperationException(
                 $"لا يمكن حذف الشريك \"{e.Name}\" لأنه يحتوي على {e.Shares.Count} نسبة مسجّلة. احذف النسب أولاً.");
+        // The database deletes a partner's distributions and transactions with it, so a partner
+        // with any of them is kept and its history stays in the reports.
+        if (await _db.PartnerDistributions.AnyAsync(d => d.PartnerId == e.Id, ct)
+            || await _db.PartnerTransactions.AnyAsync(t => t.PartnerId == e.Id, ct))
+            throw new InvalidOperationException(
+                $"لا يمكن حذف الشريك \"{e.Name}\" لأن له توزيعات أرباح أو حركات مسجّلة.");
         _db.Partners.Remove(e);
         await _db.SaveChangesAsync(ct);
     }

@@ -69,17 +69,19 @@ public class RolesViewModel : ViewModelBase
         var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
         var roles = await mediator.Send(new GetRolesQuery());
 
+        // Taken before the list is cleared, because clearing empties the list box's selection.
+        var keepId = SelectedRole?.Id;
         Roles.Clear();
         foreach (var r in roles)
         {
             Roles.Add(r);
         }
         
-        if (SelectedRole != null)
+        if (keepId != null)
         {
             // After a reload the same role is picked again by Id, because the DTO instances are
             // new and an object match would fail; if it vanished, the first role is taken.
-            SelectedRole = Roles.FirstOrDefault(r => r.Id == SelectedRole.Id) ?? Roles.FirstOrDefault();
+            SelectedRole = Roles.FirstOrDefault(r => r.Id == keepId) ?? Roles.FirstOrDefault();
         }
         else
         {

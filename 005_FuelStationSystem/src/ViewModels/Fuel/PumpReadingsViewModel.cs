@@ -256,12 +256,14 @@ public class PumpReadingsViewModel : ViewModelBase
             return (null, $"توجد جلسة جديدة غير محفوظة بالفعل للمضخة ({pump.Code}).");
 
         // The opening reading carries on from the pump's last closing reading, so consecutive
-        // sessions form a continuous meter sequence.
+        // sessions form a continuous meter sequence. A closing typed on screen but not yet saved
+        // counts too, since the save closes that session before it opens this one.
         var lastClosing = await mediator.Send(new GetLastClosingReadingQuery(pump.Id));
+        var typedClosing = _allRows.Where(r => r.PumpId == pump.Id && !r.IsNew && r.ClosingDate.HasValue).Select(r => r.Closing).DefaultIfEmpty(0m).Max();
         var row = new PumpReadingRow
         {
             ReadingId = Guid.Empty, PumpId = pump.Id, PumpCode = pump.Code, FuelTypeName = pump.FuelTypeName,
-            Opening = lastClosing, OpeningDate = DateTime.Today, IsNew = true
+            Opening = Math.Max(lastClosing, typedClosing), OpeningDate = DateTime.Today, IsNew = true
         };
         // The row goes into _allRows only. The caller must run FilterRows for it to appear in
         // Rows.

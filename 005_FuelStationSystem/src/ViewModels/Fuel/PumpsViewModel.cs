@@ -45,14 +45,16 @@ public class PumpsViewModel : ViewModelBase
         get => _selected;
         set
         {
-            // Setting Selected to null (as Cancel does) leaves the form fields alone here; Cancel
-            // clears them itself.
+            // Setting Selected to null (as Cancel does, or a reload that empties the grid) leaves
+            // the form fields alone here but ends edit mode, so Save can't create in place of an
+            // update; Cancel clears the fields itself.
             if (SetProperty(ref _selected, value) && value is not null)
             {
                 SelectedTankId = value.TankId;
                 NewCode        = value.Code;
                 IsEditing      = true;
             }
+            if (value is null) IsEditing = false;
         }
     }
 
