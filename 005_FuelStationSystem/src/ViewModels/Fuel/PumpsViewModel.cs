@@ -100,17 +100,18 @@ public class PumpsViewModel : ViewModelBase
 
         // Tanks are reloaded before pumps so the tank pick list reflects the station even when the
         // pump query fails.
-        var filterId = _filterTank?.Id;
         var tanks = await mediator.Send(new GetTanksQuery(_stationContext.StationId));
-        // Refilling would clear the filter box and start another reload, so the chosen tank is
-        // put back without one.
+        // Refilling would clear the filter box and start another reload, so the tank chosen now
+        // is put back without one; a tank that is gone leaves no filter.
+        var keepId = _filterTank?.Id;
         _refillingTanks = true;
         Tanks.Clear();
         foreach (var t in tanks) Tanks.Add(t);
-        _filterTank = Tanks.FirstOrDefault(t => t.Id == filterId);
+        _filterTank = Tanks.FirstOrDefault(t => t.Id == keepId);
         _refillingTanks = false;
         OnPropertyChanged(nameof(FilterTank));
 
+        var filterId = _filterTank?.Id;
         var pumps = await mediator.Send(new GetPumpsQuery(filterId));
         // A later filter change started its own reload; this older result is dropped.
         if (filterId != _filterTank?.Id) return;
