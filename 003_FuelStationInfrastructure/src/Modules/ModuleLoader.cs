@@ -116,9 +116,9 @@ public sealed class ModuleLoader
         // خطوة ٢: بصمة الملف
         // The file is read once: these bytes are hashed and the same bytes are loaded below, so
         // the signed manifest is tied to exactly what runs. The hex compare ignores case because
-        // the hash is written in lowercase.
+        // ComputeSha256 emits lowercase.
         var dllBytes = File.ReadAllBytes(dllPath);
-        var actualSha = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(dllBytes));
+        var actualSha = PluginSignatureService.ComputeSha256(dllBytes);
         if (!string.Equals(actualSha, pkg.FileSha256, StringComparison.OrdinalIgnoreCase))
         {
             Reject(fileName, "بصمة الملف الفعلية لا تطابق ما وُقِّع عليه — قد يكون الملف استُبدل بعد التوقيع.", pkg.PublisherId, pkg.Id, pkg.Version);

@@ -21,6 +21,9 @@ public static class PluginSignatureService
         return Convert.ToHexStringLower(hash);
     }
 
+    /// <summary>The same lowercase SHA-256 hex, over bytes already read into memory.</summary>
+    public static string ComputeSha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+
     /// <summary>يتحقق من التوقيع على بيان التغليف (RSA PKCS#1 v1.5 + SHA-256).</summary>
     public static bool VerifySignature(PluginPackageManifest manifest, string publisherPublicKeyPem)
     {
