@@ -6,7 +6,7 @@ namespace FuelStation.Domain.Entities;
 /// <summary>
 /// A fixed accounting period (monthly/quarterly/semi-annual/annual) to which
 /// all financial records (expenses, advances, partner transactions, pump readings)
-/// are scoped. Implements the approved CycleId retro-linkage model.
+/// are scoped.
 /// </summary>
 public class AccountingCycle : BaseEntity
 {

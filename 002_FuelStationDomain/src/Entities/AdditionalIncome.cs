@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// Non-fuel income added during a cycle (spec F-02, section 6.2).
+/// Non-fuel income added during a cycle.
 /// </summary>
 public class AdditionalIncome : BaseEntity
 {

@@ -3,8 +3,8 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// Authoritative, read-only settlement snapshot computed once when a cycle is closed
-/// (spec cycle-close flow). Implements Guid PK, 1:1 with AccountingCycle.
+/// Authoritative, read-only settlement snapshot computed once when a cycle is closed.
+/// Guid key, one-to-one with AccountingCycle.
 /// </summary>
 public class CycleProfit : BaseEntity
 {

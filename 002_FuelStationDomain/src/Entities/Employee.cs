@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// An employee of the station (spec entity model, section 6.1).
+/// An employee of the station.
 /// </summary>
 public class Employee : BaseEntity
 {

@@ -4,7 +4,7 @@ namespace FuelStation.Domain.Entities;
 
 /// <summary>
 /// An advance (loan) paid to an employee. Settlement per
-/// partner agreement when D-07 is enabled (spec D-07, section 8.1).
+/// partner agreement when advance deduction is enabled.
 /// </summary>
 public class EmployeeAdvance : BaseEntity
 {

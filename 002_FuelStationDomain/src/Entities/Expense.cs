@@ -3,9 +3,8 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// A station expense within a cycle (spec F-02, section 6.2).
+/// A station expense within a cycle.
 /// A non-fuel expense record linked to a specific accounting cycle and category.
-/// Implements the approved CycleId retro-linkage model.
 /// </summary>
 public class Expense : BaseEntity
 {

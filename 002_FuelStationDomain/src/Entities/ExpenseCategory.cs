@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// A named expense category (spec F-02, section 6.2) - admin-managed reference data.
+/// A named expense category - admin-managed reference data.
 /// </summary>
 public class ExpenseCategory : BaseEntity
 {

@@ -4,7 +4,7 @@ namespace FuelStation.Domain.Entities;
 
 /// <summary>
 /// Free fuel liters for a cycle/fuel type, displayed as a separate line
-/// ("نفط الحق") and deducted from payable liters (spec item 3).
+/// ("نفط الحق") and deducted from payable liters.
 /// </summary>
 public class FreeLiters : BaseEntity
 {

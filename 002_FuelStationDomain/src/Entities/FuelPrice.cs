@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// Sell price per fuel type for a given cycle (spec F-02, section 6.2).
+/// Sell price per fuel type for a given cycle.
 /// </summary>
 public class FuelPrice : BaseEntity
 {

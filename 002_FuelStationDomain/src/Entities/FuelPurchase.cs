@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// A fuel purchase/delivery into a tank, scoped to a cycle (spec F-02, section 6.2).
+/// A fuel purchase/delivery into a tank, scoped to a cycle.
 /// </summary>
 public class FuelPurchase : BaseEntity
 {
@@ -35,7 +35,7 @@ public class FuelPurchase : BaseEntity
 
     public DateOnly Date { get; set; }
 
-    /// <summary>Computed: Qty * UnitCost. Not persisted (spec section 6.2 AC entity model).</summary>
+    /// <summary>Computed: Qty * UnitCost. Not persisted.</summary>
     public decimal TotalCost => Qty * UnitCost;
 
     /// <summary>Computed: Qty - ReceivedQty. Not persisted.</summary>

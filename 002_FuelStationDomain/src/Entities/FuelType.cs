@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// A named fuel type (سولار, بنزين, كاز, ...) available at this station (spec F-02, section 6.2).
+/// A named fuel type (سولار, بنزين, كاز, ...) available at this station.
 /// Admin-managed reference data.
 /// </summary>
 public class FuelType : BaseEntity

@@ -3,8 +3,8 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// Per-partner profit distribution line for a closed cycle (spec cycle-close flow
-/// step 3). Immutable once the cycle is closed.
+/// Per-partner profit distribution line for a closed cycle,
+/// written when the cycle is closed and immutable afterwards.
 /// </summary>
 public class PartnerDistribution : BaseEntity
 {

@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// Effective-dated percentage share of a partner in the station's profit (spec D-04b).
+/// Effective-dated percentage share of a partner in the station's profit.
 /// </summary>
 public class PartnerShare : BaseEntity
 {

@@ -4,7 +4,7 @@ using FuelStation.Domain.Enums;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// A deposit or withdrawal against a partner's balance within a cycle (spec D-04).
+/// A deposit or withdrawal against a partner's balance within a cycle.
 /// </summary>
 public class PartnerTransaction : BaseEntity
 {

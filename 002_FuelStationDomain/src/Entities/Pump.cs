@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// A pump (meter) attached to a tank (spec section 6.1).
+/// A pump (meter) attached to a tank.
 /// Reference data (not cycle-scoped).
 /// </summary>
 public class Pump : BaseEntity

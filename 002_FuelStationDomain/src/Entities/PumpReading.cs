@@ -4,7 +4,7 @@ namespace FuelStation.Domain.Entities;
 
 /// <summary>
 /// Opening- and closing-meter readings of a pump within a cycle
-/// (spec F-02, section 6.2: opening, closing per counter per cycle).
+/// (opening, closing per counter per cycle).
 /// Empty "before" readings are permitted.
 /// </summary>
 public class PumpReading : BaseEntity

@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// A salary payment to an employee, scoped to a cycle (spec F-02, section 6.2).
+/// A salary payment to an employee, scoped to a cycle.
 /// </summary>
 public class SalaryPayment : BaseEntity
 {

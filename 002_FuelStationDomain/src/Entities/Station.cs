@@ -4,7 +4,7 @@ using FuelStation.Domain.Enums;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// A station (or multiple stations) - spec section 6.1, items 1/2.
+/// A station (or multiple stations).
 /// </summary>
 public class Station : BaseEntity
 {

@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// A tank (a fuel tank belonging to the station) - spec section 6.1.
+/// A tank (a fuel tank belonging to the station).
 /// Reference data (not cycle-scoped).
 /// </summary>
 public class Tank : BaseEntity

@@ -3,7 +3,7 @@ using FuelStation.Domain.Common;
 namespace FuelStation.Domain.Entities;
 
 /// <summary>
-/// Tax configuration scaffold (spec D-01). Not applied to calculations in Phase 1.
+/// Tax configuration scaffold. Not applied to calculations yet.
 /// </summary>
 public class TaxSetting : BaseEntity
 {

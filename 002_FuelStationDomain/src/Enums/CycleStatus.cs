@@ -1,7 +1,7 @@
 namespace FuelStation.Domain.Enums;
 
 /// <summary>
-/// Lifecycle status of an accounting cycle (spec cycle-close flow).
+/// Lifecycle status of an accounting cycle.
 /// </summary>
 public enum CycleStatus
 {

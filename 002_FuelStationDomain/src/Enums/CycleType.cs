@@ -1,7 +1,7 @@
 namespace FuelStation.Domain.Enums;
 
 /// <summary>
-/// Accounting cycle frequency (spec D-02: monthly, quarterly, semi-annual, annual).
+/// Accounting cycle frequency (monthly, quarterly, semi-annual, annual).
 /// </summary>
 public enum CycleType
 {

@@ -1,7 +1,7 @@
 namespace FuelStation.Domain.Enums;
 
 /// <summary>
-/// Type of a partner transaction (spec D-04).
+/// Type of a partner transaction.
 /// </summary>
 public enum PartnerTransactionType
 {

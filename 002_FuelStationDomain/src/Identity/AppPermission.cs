@@ -1,7 +1,7 @@
 namespace FuelStation.Domain.Identity;
 
 /// <summary>
-/// A permission code (e.g. "Cycle.Manage") granted to roles through <see cref="RolePermission"/> - spec section 14.
+/// A permission code (e.g. "Cycle.Manage") granted to roles through <see cref="RolePermission"/>.
 /// </summary>
 public class AppPermission
 {

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Identity;
 namespace FuelStation.Domain.Identity;
 
 /// <summary>
-/// User role - spec section 6.1. Uses Guid keys with IdentityRole directly
+/// User role. Uses Guid keys with IdentityRole directly
 /// (no BaseEntity) to match ASP.NET Core Identity conventions.
 /// </summary>
 public class AppRole : IdentityRole<Guid>

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Identity;
 namespace FuelStation.Domain.Identity;
 
 /// <summary>
-/// Application user - spec section 6.1. Guid keys, matching <see cref="AppRole"/>.
+/// Application user. Guid keys, matching <see cref="AppRole"/>.
 /// </summary>
 public class AppUser : IdentityUser<Guid>
 {

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Identity;
 namespace FuelStation.Domain.Identity;
 
 /// <summary>
-/// Join entity linking an <see cref="AppUser"/> to an <see cref="AppRole"/> - spec section 14.
+/// Join entity linking an <see cref="AppUser"/> to an <see cref="AppRole"/>.
 /// </summary>
 public class AppUserRole : IdentityUserRole<Guid>
 {

@@ -1,7 +1,7 @@
 namespace FuelStation.Domain.Identity;
 
 /// <summary>
-/// Join entity linking an <see cref="AppRole"/> to an <see cref="AppPermission"/> - spec section 14.
+/// Join entity linking an <see cref="AppRole"/> to an <see cref="AppPermission"/>.
 /// </summary>
 public class RolePermission
 {

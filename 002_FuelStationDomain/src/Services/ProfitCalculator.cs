@@ -3,7 +3,7 @@ using FuelStation.Domain.Entities;
 namespace FuelStation.Domain.Services;
 
 /// <summary>
-/// Profit engine (spec section 8) - PURE static logic, no database access, fully unit-testable.
+/// Profit engine - PURE static logic, no database access, fully unit-testable.
 /// All arithmetic uses decimal.
 /// </summary>
 public static class ProfitCalculator
