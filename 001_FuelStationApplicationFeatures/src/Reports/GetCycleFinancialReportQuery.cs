@@ -9,11 +9,9 @@ namespace FuelStation.Application.Features.Reports;
 // 📊 Full financial report for one closed cycle (print-friendly DTO).
 
 /// <summary>
-/// Retrieves comprehensive financial report for a specific shareholding cycle.
-/// Supports role-based access: Station Managers can only access their own station's reports,
-/// while Company Managers can access any station's reports.
+/// Retrieves the comprehensive financial report for a specific accounting cycle.
 /// </summary>
-/// <param name="CycleId">The unique identifier of the shareholding cycle</param>
+/// <param name="CycleId">The unique identifier of the accounting cycle</param>
 public record GetCycleFinancialReportQuery(Guid CycleId) : IRequest<CycleFinancialReportDto>;
 
 /// <summary>
@@ -50,13 +48,12 @@ public class GetCycleFinancialReportQueryHandler : IRequestHandler<GetCycleFinan
             .ToList();
 
         var grossRevenue = profit.FuelRevenue + profit.ExtraIncome;
-        var totalExpenses = profit.Expenses + profit.Salaries + profit.Advances + profit.FuelPurchasesCost;
+        var totalCosts = profit.Expenses + profit.Salaries + profit.Advances + profit.FuelPurchasesCost;
         // An open-ended cycle falls back to the closing date of its profit row.
         var endDate = cycle.EndDate ?? DateOnly.FromDateTime(profit.ClosedAt);
 
         // Cycle purchase qty and delivery shortage (ordered minus received), as the DTO names them.
-        var purchases = _db.FuelPurchases.Where(p => p.CycleId == cycle.Id);
-        var purchaseRows = await purchases
+        var purchaseRows = await _db.FuelPurchases.Where(p => p.CycleId == cycle.Id)
             .Select(p => new { p.FuelTypeId, p.Qty, p.ReceivedQty, p.UnitCost })
             .ToListAsync(ct);
         var totalPurchased = purchaseRows.Sum(p => p.Qty);
@@ -79,7 +76,7 @@ public class GetCycleFinancialReportQueryHandler : IRequestHandler<GetCycleFinan
             var sellPrice = cycle.FuelPrices.FirstOrDefault(p => p.FuelTypeId == ft.Id)?.SellPrice ?? 0m;
             // This is recomputed from readings and need not equal the stored profit.FuelRevenue
             // shown in the totals.
-            var manualRevenue = sold * sellPrice; // liters × price at close
+            var revenue = sold * sellPrice; // liters × price at close
 
             var typePurchases = purchaseRows.Where(p => p.FuelTypeId == ft.Id).ToList();
             var purchasedQty = typePurchases.Sum(p => p.Qty);
@@ -94,7 +91,7 @@ public class GetCycleFinancialReportQueryHandler : IRequestHandler<GetCycleFinan
             {
                 rows.Add(new FuelTypeFinancialRow(
                     ft.Name, purchasedQty, shortageQty, avgUnitCost, dispensed, free, sold, sellPrice,
-                    manualRevenue, purchaseCost, manualRevenue - purchaseCost));
+                    revenue, purchaseCost, revenue - purchaseCost));
             }
         }
 
@@ -104,7 +101,7 @@ public class GetCycleFinancialReportQueryHandler : IRequestHandler<GetCycleFinan
             profit.TotalDistributedLiters, profit.TotalSoldLiters,
             profit.FuelRevenue, profit.ExtraIncome, grossRevenue,
             profit.Expenses, profit.Salaries, profit.Advances, profit.FuelPurchasesCost,
-            profit.FuelShortageCost, totalExpenses,
+            profit.FuelShortageCost, totalCosts,
             profit.CarryForwardIn, profit.NetProfit, profit.CarryForwardOut,
             profit.DistributableProfit, profit.ClosedAt, partners, totalPurchased, totalShortage, rows);
     }

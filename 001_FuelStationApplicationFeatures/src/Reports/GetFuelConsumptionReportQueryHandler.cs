@@ -24,7 +24,7 @@ public class GetFuelConsumptionReportQueryHandler : IRequestHandler<GetFuelConsu
                       && c.StartDate >= req.From && (c.EndDate == null || c.EndDate <= req.To))
             .OrderBy(c => c.StartDate).ToListAsync(ct);
 
-        decimal totalSold = 0, totalNet = 0, totalRev = 0;
+        decimal totalDistributed = 0, totalSold = 0, totalRev = 0;
         var rows = new List<FuelCycleRow>();
 
         foreach (var c in cycles)
@@ -33,23 +33,23 @@ public class GetFuelConsumptionReportQueryHandler : IRequestHandler<GetFuelConsu
             decimal cycleRev = 0;
             foreach (var ft in fuelTypes)
             {
-                // Litres sold are meter movement (Closing minus Opening) summed over every reading
+                // Litres distributed are meter movement (Closing minus Opening) summed over every reading
                 // in the cycle whose pump draws from a tank of this fuel type.
-                var sold     = c.PumpReadings.Where(r => r.Pump.Tank.FuelTypeId == ft.Id).Sum(r => r.Closing - r.Opening);
+                var distributed = c.PumpReadings.Where(r => r.Pump.Tank.FuelTypeId == ft.Id).Sum(r => r.Closing - r.Opening);
                 var free     = c.FreeLiters.Where(f => f.FuelTypeId == ft.Id).Sum(f => f.Liters);
-                // Net is floored at zero, so giving away more than was sold yields 0 rather than a
-                // negative figure: sold 100, free 120 gives net 0.
-                var net      = Math.Max(0, sold - free);
+                // Sold is floored at zero, so giving away more than was distributed yields 0 rather than a
+                // negative figure: distributed 100, free 120 gives sold 0.
+                var sold     = Math.Max(0, distributed - free);
                 // A fuel type with no price in this cycle is priced at 0, so its revenue is 0
                 // while its litres still count.
                 var price    = c.FuelPrices.FirstOrDefault(p => p.FuelTypeId == ft.Id)?.SellPrice ?? 0m;
-                var revenue  = net * price;
+                var revenue  = sold * price;
                 // Fuel types with no activity are left out of the cycle, and also out of every
                 // total.
-                if (sold == 0 && free == 0 && net == 0) continue;
-                byType.Add(new(ft.Name, sold, free, net, price, revenue));
+                if (distributed == 0 && free == 0 && sold == 0) continue;
+                byType.Add(new(ft.Name, distributed, free, sold, price, revenue));
                 cycleRev    += revenue;
-                totalSold   += sold; totalNet += net; totalRev += revenue;
+                totalDistributed += distributed; totalSold += sold; totalRev += revenue;
             }
             // A cycle with no end date shows today as its close date.
             rows.Add(new(c.StartDate, c.EndDate ?? DateOnly.FromDateTime(DateTime.Today), byType, cycleRev));
@@ -57,6 +57,6 @@ public class GetFuelConsumptionReportQueryHandler : IRequestHandler<GetFuelConsu
 
         return new FuelConsumptionReportDto(
             new StationHeaderDto(station.Name, station.Currency),
-            req.From, req.To, rows, totalSold, totalNet, totalRev);
+            req.From, req.To, rows, totalDistributed, totalSold, totalRev);
     }
 }

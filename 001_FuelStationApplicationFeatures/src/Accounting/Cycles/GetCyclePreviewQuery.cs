@@ -55,11 +55,10 @@ public class GetCyclePreviewQueryHandler : IRequestHandler<GetCyclePreviewQuery,
         decimal totalDistributed = 0, totalSold = 0, totalFree = 0, fuelRevenue = 0;
         foreach (var ft in fuelTypes)
         {
-            // ToList forces the in-memory readings before summing; each closed reading adds Closing
-            // minus Opening, e.g. 1500 - 1200 = 300 liters; an open one (Closing 0) adds nothing.
+            // Each closed reading adds Closing minus Opening, e.g. 1500 - 1200 = 300 liters; an open
+            // one (Closing 0) adds nothing.
             var dist = cycle.PumpReadings
                 .Where(r => r.Pump.Tank.FuelTypeId == ft.Id && r.Closing > 0)
-                .ToList()
                 .Sum(r => r.Closing - r.Opening);
             var free = cycle.FreeLiters.Where(f => f.FuelTypeId == ft.Id).Sum(f => f.Liters);
             // Free liters above the distributed amount never give negative sales: 300 distributed
@@ -76,11 +75,11 @@ public class GetCyclePreviewQueryHandler : IRequestHandler<GetCyclePreviewQuery,
             fuelRevenue += revenue;
 
             var costOfThisType = cycle.Purchases.Where(p => p.FuelTypeId == ft.Id).Sum(p => p.Qty * p.UnitCost);
-            var lossValue = revenue - costOfThisType;
+            var profitOfThisType = revenue - costOfThisType;
             // Rows are kept only for types with activity, so unused fuel types stay out of the
             // breakdown.
             if (dist > 0 || free > 0 || sold > 0 || costOfThisType > 0)
-                fuelBreakdown.Add(new FuelTypeBreakdownRow(ft.Name, dist, free, sold, price, revenue, costOfThisType, lossValue));
+                fuelBreakdown.Add(new FuelTypeBreakdownRow(ft.Name, dist, free, sold, price, revenue, costOfThisType, profitOfThisType));
         }
 
         var extraIncome = cycle.AdditionalIncomes.Sum(x => x.Amount);
@@ -101,13 +100,13 @@ public class GetCyclePreviewQueryHandler : IRequestHandler<GetCyclePreviewQuery,
         // Takes the latest closed cycle of the same station that ended on or before this one
         // started (of two that ended the same day, the one closed last); none gives a
         // carry-forward of 0.
-        var previousCycle = await _db.CycleProfits
+        var previousProfit = await _db.CycleProfits
             .Where(p => p.Cycle.StationId == cycle.StationId
                      && p.Cycle.Status == Domain.Enums.CycleStatus.Closed
                      && p.Cycle.EndDate <= cycle.StartDate)
             .OrderByDescending(p => p.Cycle.EndDate).ThenByDescending(p => p.ClosedAt)
             .FirstOrDefaultAsync(ct);
-        var carryForwardIn = previousCycle?.CarryForwardOut ?? 0m;
+        var carryForwardIn = previousProfit?.CarryForwardOut ?? 0m;
 
         var totalCosts = expenses + salaries + advances + fuelPurchasesCost;
         var grossProfit = fuelRevenue + extraIncome - totalCosts;

@@ -26,8 +26,8 @@ public class UpdateCycleStartDateCommandValidator : AbstractValidator<UpdateCycl
 
         // الدورة موجودة ومفتوحة فقط
         RuleFor(x => x.CycleId)
-            .MustAsync(async (Guid Id, CancellationToken ct) =>
-                await db.AccountingCycles.AnyAsync(c => c.Id == Id && c.Status == CycleStatus.Open, ct))
+            .MustAsync(async (Guid id, CancellationToken ct) =>
+                await db.AccountingCycles.AnyAsync(c => c.Id == id && c.Status == CycleStatus.Open, ct))
             .WithMessage("الدورة غير موجودة أو مغلقة بالفعل — لا يمكن تعديل تاريخ بداية دورة مغلقة.");
 
         // التاريخ الجديد لا يسبق آخر دورة مغلقة
@@ -37,12 +37,12 @@ public class UpdateCycleStartDateCommandValidator : AbstractValidator<UpdateCycl
                 var cycle = await db.AccountingCycles.FindAsync([cmd.CycleId], ct);
                 if (cycle is null) return true;
 
-                var lastClosed = await db.AccountingCycles
+                var closedCycles = await db.AccountingCycles
                     .Where(c => c.StationId == cycle.StationId && c.Status == CycleStatus.Closed)
                     .ToListAsync(ct);
 
-                var lastClosedEnd = lastClosed.Count > 0
-                    ? lastClosed.Max(c => c.EndDate)
+                var lastClosedEnd = closedCycles.Count > 0
+                    ? closedCycles.Max(c => c.EndDate)
                     : null;
 
                 return lastClosedEnd is null || cmd.NewStartDate >= lastClosedEnd;
