@@ -41,11 +41,10 @@ namespace FuelStation.Application.Features.Reports;
 
         /// <summary>
         /// One row per fuel type in a cycle's report. Quantities are in liters and amounts in the
-        /// station's currency; the shown code does not compute them, so relations such as Sold =
-        /// Distributed - Free or Revenue = Sold * SellPrice are not guaranteed here.
-        /// TotalPurchaseCost and NetProfit are the row's figures, and a consumer should not assume
-        /// they sum exactly to the report's FuelPurchasesCost or NetProfit without checking the
-        /// producing query.
+        /// station's currency. The report query sets Sold = max(0, Distributed - Free), Revenue =
+        /// Sold * SellPrice and NetProfit = Revenue - TotalPurchaseCost, recomputed from the
+        /// readings, so they need not sum exactly to the report's stored FuelPurchasesCost or
+        /// NetProfit.
         /// </summary>
         public record FuelTypeFinancialRow(
             string  FuelTypeName,

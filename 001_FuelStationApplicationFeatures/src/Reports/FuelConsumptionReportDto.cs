@@ -15,7 +15,7 @@ public record FuelTypeRow(
     decimal Revenue);
 
 /// <summary>
-/// One row per delivery cycle. CycleTotalRevenue is stored rather than computed, so whoever builds
+/// One row per accounting cycle. CycleTotalRevenue is stored rather than computed, so whoever builds
 /// the row must keep it matching its FuelTypes.
 /// </summary>
 public record FuelCycleRow(

@@ -3,16 +3,10 @@ using MediatR;
 namespace FuelStation.Application.Features.Reports;
 
 /// <summary>
-/// Query to generate free liters report showing full movement history.
-/// 
-/// REPORT STRUCTURE:
-/// 1. DailyMovements: CHRONOLOGICALLY ORDERED (ASC) day-by-day history of every fuel purchase, credit sale, and debt payment
-/// 2. VolumeLeak: Calculated gap between measured fuel (purchased) and processed fuel (sold)
-/// 3. DayTotals: Aggregated totals per FuelType-Day combination (for financial closing)
-/// 
-/// This enables managers to see community health trends over time, not just instantaneous balances.
+/// Query to generate the free liters report: the free-liters entries of the station's cycles
+/// that start within the period, oldest cycle first, with their liters and lump-value totals.
 /// </summary>
-/// <param name="StationId">The gas station identifier</param>
+/// <param name="StationId">The fuel station identifier</param>
 /// <param name="From">Start date for the report period</param>
 /// <param name="To">End date for the report period</param>
 /// <param name="FuelTypeId">Optional fuel type filter. If null, includes all fuel types</param>

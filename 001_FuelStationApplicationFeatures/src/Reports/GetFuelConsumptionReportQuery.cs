@@ -4,11 +4,11 @@ namespace FuelStation.Application.Features.Reports;
 
 /// <summary>
 /// Generates fuel consumption report for a specific station and date range.
-/// Includes breakdown by month and fuel type showing:
-/// - Real purchases (Type = "Entry")
-/// - Physical losses (losses-test)
-/// - Litres sold via credit (premium movements)
-/// - Balance = Purchases - Losses - Sold
+/// Covers the closed cycles within the range, broken down by fuel type:
+/// - Litres distributed (meter movement)
+/// - Free litres
+/// - Litres sold = Distributed - Free, sell price and revenue
+/// - Grand totals over all cycles
 /// </summary>
 /// <param name="StationId">Station identifier</param>
 /// <param name="From">Start date for the report</param>

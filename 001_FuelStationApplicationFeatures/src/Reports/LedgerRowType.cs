@@ -1,8 +1,8 @@
 namespace FuelStation.Application.Features.Reports;
 
 /// <summary>
-/// Member order does not follow display order: OpeningBalance comes last despite appearing first in
-/// a cycle.
+/// Member order does not follow display order: OpeningBalance comes after ClosingBalance despite
+/// appearing first in a statement.
 /// </summary>
 public enum LedgerRowType
 {

@@ -15,7 +15,7 @@ public class UpdateEmployeeCommandHandler : IRequestHandler<UpdateEmployeeComman
                 ?? throw new KeyNotFoundException("الموظف غير موجود.");
 
         // HireDate is never updated; only name, position and salary change. This command has no
-        // validator shown.
+        // validator.
         e.Name = req.Name;
         e.Position = req.Position;
         e.Salary = req.Salary;

@@ -2,11 +2,11 @@ namespace FuelStation.Application.Common.Exceptions;
 
 /// <summary>
 /// يُرمى حين يحاول المستخدم تنفيذ إجراء لا يملك الصلاحية المطلوبة
-/// (راجع <see cref="PermissionCodes"/> و<see cref="IRequirePermission"/>).
+/// (راجع <see cref="Interfaces.IRequirePermission"/>).
 /// </summary>
 public sealed class ForbiddenException : Exception
 {
-    /// <summary>رمز الصلاحية المطلوبة (مثل "partners.manage") للاستخدام في السجلّات.</summary>
+    /// <summary>رمز الصلاحية المطلوبة (مثل "Partner.Manage") للاستخدام في السجلّات.</summary>
     public string RequiredPermission { get; }
 
     /// <summary>

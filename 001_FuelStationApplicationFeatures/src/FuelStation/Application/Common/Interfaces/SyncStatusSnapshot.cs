@@ -2,7 +2,7 @@ namespace FuelStation.Application.Common.Interfaces;
 
 /// <summary>
 /// نتيجة آخر محاولة مزامنة،
-/// تُقرأ من <see cref="ISyncStatus.CurrentStatus"/> لتُعرض للمستخدم في صفحة الحالة.
+/// تُقرأ من <see cref="ISyncStatusService.Current"/> لتُعرض للمستخدم في صفحة الحالة.
 /// </summary>
 public sealed record SyncStatusSnapshot
 {
