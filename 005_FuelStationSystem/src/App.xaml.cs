@@ -161,9 +161,6 @@ public partial class App : global::System.Windows.Application
             // --- نافذة البرنامج الرئيسية ---
             var mainVm = BuildMainWindowViewModel(scopeFactory, stationId, loginVm.LoggedInUserName, loginVm.LoggedInRole);
             var mainWindow = new MainWindow { DataContext = mainVm };
-            // Reset again because the flag is captured by the handler on the next line and must
-            // start false for this session.
-            logoutRequested = false;
             // Sign-out goes through the root provider's CurrentUserService, so it clears the
             // signed-in user for the whole process before the loop shows the login window again.
             mainVm.LogoutRequested += () => { logoutRequested = true; _host.Services.GetRequiredService<CurrentUserService>().SignOut(); mainWindow.Close(); };

@@ -5,7 +5,7 @@ namespace FuelStationSystem.Services;
 public interface IUpdateCheckService
 {
     string CurrentVersion { get; }
-    /// <summary>The releases' web page; empty when no repository is configured.</summary>
+    /// <summary>The repository's web page; empty when no repository is configured.</summary>
     string RepositoryUrl { get; }
     /// <summary>The latest release, or null when the release source cannot be reached.</summary>
     Task<UpdateInfo?> GetLatestReleaseAsync(CancellationToken ct = default);

@@ -155,8 +155,7 @@ public class MobileUsersViewModel : ViewModelBase
             using var scope = _scopeFactory.CreateScope();
             var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
             // A null partner Id means the account is not tied to one partner.
-            var cmd = new CreateMobileUserCommand(NewUsername, NewDisplayName, NewPass, NewPartner?.Id);
-            await mediator.Send(cmd);
+            await mediator.Send(new CreateMobileUserCommand(NewUsername, NewDisplayName, NewPass, NewPartner?.Id));
 
             // إعادة ضبط النموذج.
             NewUsername = NewDisplayName = NewPass = "";
@@ -180,8 +179,7 @@ public class MobileUsersViewModel : ViewModelBase
         {
             using var scope = _scopeFactory.CreateScope();
             var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
-            var cmd = new UpdateMobileUserCommand(SelectedUser.Id, EditDisplayName, EditIsActive, EditPartner?.Id);
-            await mediator.Send(cmd);
+            await mediator.Send(new UpdateMobileUserCommand(SelectedUser.Id, EditDisplayName, EditIsActive, EditPartner?.Id));
 
             SuccessMessage = "تم تحديث بيانات الحساب.";
             await LoadAsync();

@@ -24,7 +24,7 @@ public class PluginsViewModel : ViewModelBase
     public ObservableCollection<TrustedPublisherRow> TrustedPublishers { get; } = new();
 
     public ObservableCollection<PluginRow> LoadedPlugins { get; } = new();
-    public ObservableCollection<string> PluginsFolder { get; } = new();
+    public ObservableCollection<string> PluginFolderFiles { get; } = new();
 
     private string _pluginsPath = "";
     public string PluginsPath { get => _pluginsPath; set => SetProperty(ref _pluginsPath, value); }
@@ -89,12 +89,12 @@ public class PluginsViewModel : ViewModelBase
         // The folder listing shows every DLL on disk, including rejected ones, so it can list more
         // files than LoadedPlugins.
         PluginsPath = Path.Combine(AppContext.BaseDirectory, "plugins");
-        PluginsFolder.Clear();
+        PluginFolderFiles.Clear();
         if (Directory.Exists(PluginsPath))
         {
             foreach (var dll in Directory.GetFiles(PluginsPath, "*.dll"))
             {
-                PluginsFolder.Add(Path.GetFileName(dll));
+                PluginFolderFiles.Add(Path.GetFileName(dll));
             }
         }
 
@@ -119,7 +119,7 @@ public class PluginsViewModel : ViewModelBase
         // The built-in publisher is always listed first, and its revoke command can never run.
         TrustedPublishers.Add(new TrustedPublisherRow
         {
-            PublisherId = "fuelstation-official",
+            PublisherId = PluginTrustStore.OfficialPublisherId,
             Name = "مزوّد النظام الرسمي (مفتاح مُجمَّع بالتطبيق)",
             Revoked = false,
             RevokeCommand = new RelayCommand(() => { }, () => false)
@@ -127,14 +127,13 @@ public class PluginsViewModel : ViewModelBase
 
         foreach (var p in _trustStore.ListExtraPublishers())
         {
-            // Each row keeps its own publisher for the revoke lambda and its CanExecute check.
-            var captured = p;
+            // Each row uses its own publisher in the revoke lambda and its CanExecute check.
             TrustedPublishers.Add(new TrustedPublisherRow
             {
-                PublisherId = captured.PublisherId,
-                Name = captured.Name,
-                Revoked = captured.Revoked,
-                RevokeCommand = new RelayCommand(() => RevokePublisher(captured.PublisherId), () => !captured.Revoked)
+                PublisherId = p.PublisherId,
+                Name = p.Name,
+                Revoked = p.Revoked,
+                RevokeCommand = new RelayCommand(() => RevokePublisher(p.PublisherId), () => !p.Revoked)
             });
         }
     }

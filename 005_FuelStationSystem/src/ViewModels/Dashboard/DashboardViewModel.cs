@@ -10,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace FuelStationSystem.ViewModels.Dashboard;
 
-/// <summary>DashboardViewModel — بدون UserSessionService. بيئة العمل من IStationContext.</summary>
+/// <summary>لوحة التحكم: بيانات الدورة الحالية وبطاقات الخزانات؛ بيئة العمل من IStationContext.</summary>
 public class DashboardViewModel : ViewModelBase
 {
     private readonly IServiceScopeFactory _scopeFactory;

@@ -118,7 +118,7 @@ public class FuelPricesViewModel : ViewModelBase
         foreach (var ft in fuelTypes)
         {
             // Fuel types with no price in the source start at 0, which SaveAll then skips.
-            var existing = priceSource.FirstOrDefault(p => p.FuelTypeId == ft.Id);
+            var sourcePrice = priceSource.FirstOrDefault(p => p.FuelTypeId == ft.Id);
             Rows.Add(new FuelPriceRow
             {
                 FuelTypeId   = ft.Id,
@@ -126,7 +126,7 @@ public class FuelPricesViewModel : ViewModelBase
                 // PriceId is set only if price already exists in current cycle
                 PriceId = currentPrices.FirstOrDefault(p => p.FuelTypeId == ft.Id)?.Id
                           ?? Guid.Empty,
-                SellPrice = existing?.SellPrice ?? 0
+                SellPrice = sourcePrice?.SellPrice ?? 0
             });
         }
     }

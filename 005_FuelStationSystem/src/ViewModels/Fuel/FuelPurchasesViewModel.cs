@@ -365,18 +365,18 @@ public class FuelPurchasesViewModel : ViewModelBase
             var data = await mediator.Send(new GetFuelPurchasesReportQuery(_stationContext.StationId));
             var pdf  = PdfReportService.GenerateFuelPurchasesReport(data);
 
-            var location = new Microsoft.Win32.SaveFileDialog
+            var dialog = new Microsoft.Win32.SaveFileDialog
             {
                 Filter   = "PDF|*.pdf",
                 FileName = $"مشتريات_الوقود_{DateOnly.FromDateTime(DateTime.Today):yyyyMM}.pdf",
                 DefaultExt = ".pdf"
             };
             // ShowDialog returns a nullable bool, so a cancelled or closed dialog writes nothing.
-            if (location.ShowDialog() == true)
-            { File.WriteAllBytes(location.FileName, pdf); 
+            if (dialog.ShowDialog() == true)
+            { File.WriteAllBytes(dialog.FileName, pdf); 
                 // UseShellExecute makes Windows open the saved PDF with the program the user has
                 // set for PDF files.
-                Process.Start(new ProcessStartInfo(location.FileName) { UseShellExecute = true }); }
+                Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true }); }
         }
         catch (Exception ex) { ErrorMessage = DescribeError(ex); }
     }

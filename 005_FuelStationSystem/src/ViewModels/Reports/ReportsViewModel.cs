@@ -32,9 +32,9 @@ public class ReportsViewModel : ViewModelBase
         PrintPartnersCycleReportCommand = new AsyncRelayCommand(
             PrintPartnersCycleReportAsync, () => SelectedCycle != null && !IsBusy);
         PrintPartnerStatementCommand = new AsyncRelayCommand(
-            PrintPartnerStatAsync, () => SelectedPartner != null && !IsBusy);
+            PrintPartnerStatementAsync, () => SelectedPartner != null && !IsBusy);
         PrintPartnerStatementByDateCommand = new AsyncRelayCommand(
-            PrintPartnerStatByDateAsync, () => SelectedPartner != null && !IsBusy);
+            PrintPartnerStatementByDateAsync, () => SelectedPartner != null && !IsBusy);
         PrintFuelReportCommand = new AsyncRelayCommand(
             PrintFuelReportAsync, () => !IsBusy);
         PrintPumpReadingsCommand = new AsyncRelayCommand(
@@ -244,7 +244,7 @@ public class ReportsViewModel : ViewModelBase
     }
 
     // ── كشف حساب الشريك الكامل ──────────────────────────────────
-    private async Task PrintPartnerStatAsync()
+    private async Task PrintPartnerStatementAsync()
     {
         if (SelectedPartner == null) return;
         IsBusy = true; StatusMessage = string.Empty; HasError = false;
@@ -263,7 +263,7 @@ public class ReportsViewModel : ViewModelBase
     }
 
     // ── كشف حساب الشريك حسب للتاريخ ────────────────────────────
-    private async Task PrintPartnerStatByDateAsync()
+    private async Task PrintPartnerStatementByDateAsync()
     {
         if (SelectedPartner == null) return;
         IsBusy = true; StatusMessage = string.Empty; HasError = false;

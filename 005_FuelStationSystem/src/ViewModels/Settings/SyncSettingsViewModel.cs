@@ -285,8 +285,7 @@ public class SyncSettingsViewModel : ViewModelBase
     {
         try
         {
-            var pending = await _pushService.GetPendingCountAsync();
-            PendingCount = pending;
+            PendingCount = await _pushService.GetPendingCountAsync();
         }
         catch
         {
