@@ -13,27 +13,21 @@ public static partial class PdfReportService
  /// content, which suits numeric columns.
  /// </summary>
  internal static IContainer RightHeaderCell4(IContainer c) => c.Background(HeaderRowColor).Padding(4).AlignRight();
- /// <summary>
- /// The 6A to 6E variants are currently identical, so changing one leaves the others as they were.
- /// </summary>
- internal static IContainer RightHeaderCell6A(IContainer c) => c.Background(HeaderRowColor).Padding(6).AlignRight();
- internal static IContainer RightHeaderCell6B(IContainer c) => c.Background(HeaderRowColor).Padding(6).AlignRight();
- internal static IContainer RightHeaderCell6C(IContainer c) => c.Background(HeaderRowColor).Padding(6).AlignRight();
- internal static IContainer RightHeaderCell6D(IContainer c) => c.Background(HeaderRowColor).Padding(6).AlignRight();
- internal static IContainer RightHeaderCell6E(IContainer c) => c.Background(HeaderRowColor).Padding(6).AlignRight();
+ internal static IContainer RightHeaderCell6(IContainer c) => c.Background(HeaderRowColor).Padding(6).AlignRight();
  internal static IContainer RightHeaderCell5(IContainer c) => c.Background(HeaderRowColor).Padding(5).AlignRight();
  /// <summary>
- /// Cell styles the reports call by name: HH and HCell head a table, DC holds data (its row colour
- /// comes before it or as bg), TC holds totals, C holds a ledger cell on the row colour.
+ /// Cell styles the reports call by name: CompactHeaderCell and HeaderCell head a table, DataCell
+ /// holds data (its row colour comes before it or as bg), TotalCell holds totals, LedgerCell holds
+ /// a ledger cell on the row colour.
  /// </summary>
- private static IContainer HH(IContainer c) => RightHeaderCell4(c);
- private static IContainer HCell(IContainer c) => c.Background(HeaderRowColor).BorderBottom(1)
+ private static IContainer CompactHeaderCell(IContainer c) => RightHeaderCell4(c);
+ private static IContainer HeaderCell(IContainer c) => c.Background(HeaderRowColor).BorderBottom(1)
      .BorderColor(Colors.Grey.Lighten2).Padding(6).AlignCenter();
- private static IContainer DC(IContainer c) => c.BorderBottom(1).BorderColor(Colors.Grey.Lighten2).Padding(6).AlignCenter();
- private static IContainer DC(IContainer c, Color bg) => DC(c.Background(bg));
- private static IContainer TC(IContainer c) => c.Background(HeaderRowColor).BorderTop(1)
+ private static IContainer DataCell(IContainer c) => c.BorderBottom(1).BorderColor(Colors.Grey.Lighten2).Padding(6).AlignCenter();
+ private static IContainer DataCell(IContainer c, Color bg) => DataCell(c.Background(bg));
+ private static IContainer TotalCell(IContainer c) => c.Background(HeaderRowColor).BorderTop(1)
      .BorderColor(AccentColor).Padding(6).AlignCenter();
- private static IContainer C(IContainer c, Color bg) => c.Background(bg).Padding(4).AlignRight();
+ private static IContainer LedgerCell(IContainer c, Color bg) => c.Background(bg).Padding(4).AlignRight();
 }
 
 internal static class QuestPdfExtensions

@@ -59,11 +59,11 @@ public static partial class PdfReportService
 
                         table.Header(h =>
                         {
-                            h.Cell().Element(HH).Text("الدورة").Bold().FontSize(9f);
-                            h.Cell().Element(HH).Text("نوع الوقود").Bold().FontSize(9f);
-                            h.Cell().Element(HH).Text("اللترات").Bold().FontSize(9f);
-                            h.Cell().Element(HH).Text("مبلغ مقطوع").Bold().FontSize(9f);
-                            h.Cell().Element(HH).Text("السبب").Bold().FontSize(9f);
+                            h.Cell().Element(CompactHeaderCell).Text("الدورة").Bold().FontSize(FontSmall);
+                            h.Cell().Element(CompactHeaderCell).Text("نوع الوقود").Bold().FontSize(FontSmall);
+                            h.Cell().Element(CompactHeaderCell).Text("اللترات").Bold().FontSize(FontSmall);
+                            h.Cell().Element(CompactHeaderCell).Text("مبلغ مقطوع").Bold().FontSize(FontSmall);
+                            h.Cell().Element(CompactHeaderCell).Text("السبب").Bold().FontSize(FontSmall);
                         });
 
                         for (int i = 0; i < data.Rows.Count; i++)
@@ -71,7 +71,7 @@ public static partial class PdfReportService
                             var r = data.Rows[i];
                             // Even-indexed rows are white and odd ones use the alternate colour,
                             // giving striped rows starting with white.
-                            var bg = i % 2 == 0 ? Colors.White : (Color)AltRowColor;
+                            var bg = i % 2 == 0 ? Colors.White : AltRowColor;
 
                             // A cycle with no end date is still open and is labelled as ongoing
                             // instead of showing a second date.
@@ -79,18 +79,18 @@ public static partial class PdfReportService
                                 ? $"{r.CycleStartDate:yyyy/MM/dd} — مستمرة"
                                 : $"{r.CycleStartDate:yyyy/MM/dd} — {r.CycleEndDate.Value:yyyy/MM/dd}";
 
-                            table.Cell().Element(x => x.Background(bg)).Text(periodLabel).FontSize(9f);
-                            table.Cell().Element(x => x.Background(bg)).Text(r.FuelTypeName).FontSize(9f);
+                            table.Cell().Element(x => x.Background(bg)).Text(periodLabel).FontSize(FontSmall);
+                            table.Cell().Element(x => x.Background(bg)).Text(r.FuelTypeName).FontSize(FontSmall);
                             table.Cell().Element(x => x.Background(bg))
-                                 .Text($"{r.Liters:N0}").Bold().FontColor(AccentColor).FontSize(9f);
+                                 .Text($"{r.Liters:N0}").Bold().FontColor(AccentColor).FontSize(FontSmall);
                             // A lump value of zero or less shows a dash, while the totals line
                             // below always prints the money amount.
                             table.Cell().Element(x => x.Background(bg))
                                  .Text(r.LumpValue > 0
                                      ? FormatMoney(r.LumpValue, data.Station.Currency)
-                                     : "—").FontSize(9f);
+                                     : "—").FontSize(FontSmall);
                             table.Cell().Element(x => x.Background(bg))
-                                 .Text(string.IsNullOrWhiteSpace(r.Reason) ? "—" : r.Reason).FontSize(9f);
+                                 .Text(string.IsNullOrWhiteSpace(r.Reason) ? "—" : r.Reason).FontSize(FontSmall);
                         }
                     });
 

@@ -70,22 +70,22 @@ public static partial class PdfReportService
                                         c.RelativeColumn(2.2f);
                                     });
 
-                                    // HCell is static and captures nothing, so all six header
+                                    // HeaderCell is static and captures nothing, so all six header
                                     // cells share the same background, padding and right
                                     // alignment.
-                                    static IContainer HCell(IContainer c) => c
+                                    static IContainer HeaderCell(IContainer c) => c
                                         .Background(HeaderRowColor).Padding(5).AlignRight();
 
                                     // Cells added through Header repeat at the top of each page
                                     // when a cycle's table breaks across pages.
                                     table.Header(h =>
                                     {
-                                        h.Cell().Element(HCell).Text("نوع الوقود").Bold();
-                                        h.Cell().Element(HCell).Text("الموزَّع (لتر)").Bold();
-                                        h.Cell().Element(HCell).Text("المجاني (لتر)").Bold();
-                                        h.Cell().Element(HCell).Text("المباع (لتر)").Bold();
-                                        h.Cell().Element(HCell).Text("سعر البيع").Bold();
-                                        h.Cell().Element(HCell).Text("الإيراد").Bold();
+                                        h.Cell().Element(HeaderCell).Text("نوع الوقود").Bold();
+                                        h.Cell().Element(HeaderCell).Text("الموزَّع (لتر)").Bold();
+                                        h.Cell().Element(HeaderCell).Text("المجاني (لتر)").Bold();
+                                        h.Cell().Element(HeaderCell).Text("المباع (لتر)").Bold();
+                                        h.Cell().Element(HeaderCell).Text("سعر البيع").Bold();
+                                        h.Cell().Element(HeaderCell).Text("الإيراد").Bold();
                                     });
 
                                     // An empty FuelTypes list still renders the header row, so the
@@ -97,21 +97,21 @@ public static partial class PdfReportService
                                         // Even rows are white and odd rows take AltRowColor, so
                                         // the first data row under the header is always white; the
                                         // index i drives only this striping.
-                                        Color bg = i % 2 == 0 ? Colors.White : (Color)AltRowColor;
-                                        // DC is a local function that captures bg, so it is
+                                        Color bg = i % 2 == 0 ? Colors.White : AltRowColor;
+                                        // DataCell is a local function that captures bg, so it is
                                         // redefined on every iteration and each row's six cells
                                         // share that iteration's colour.
-                                        IContainer DC(IContainer c) => c.Background(bg).Padding(4).AlignRight();
+                                        IContainer DataCell(IContainer c) => c.Background(bg).Padding(4).AlignRight();
 
-                                        table.Cell().Element(DC).Text(ft.FuelTypeName);
-                                        table.Cell().Element(DC).Text($"{ft.Distributed:N2}");
-                                        table.Cell().Element(DC).Text($"{ft.Free:N2}");
-                                        table.Cell().Element(DC).Text($"{ft.Sold:N2}");
-                                        table.Cell().Element(DC).Text($"{ft.SellPrice:N2}");
+                                        table.Cell().Element(DataCell).Text(ft.FuelTypeName);
+                                        table.Cell().Element(DataCell).Text($"{ft.Distributed:N2}");
+                                        table.Cell().Element(DataCell).Text($"{ft.Free:N2}");
+                                        table.Cell().Element(DataCell).Text($"{ft.Sold:N2}");
+                                        table.Cell().Element(DataCell).Text($"{ft.SellPrice:N2}");
                                         // Revenue goes through FormatMoney with the station
                                         // currency, unlike the plain N2 litre and price columns,
                                         // and is bold to stand out.
-                                        table.Cell().Element(DC).Text(FormatMoney(ft.Revenue, data.Station.Currency)).Bold();
+                                        table.Cell().Element(DataCell).Text(FormatMoney(ft.Revenue, data.Station.Currency)).Bold();
                                     }
                                 });
 

@@ -13,7 +13,7 @@ public static partial class PdfReportService
     /// </summary>
     public static byte[] GenerateFuelPurchasesReport(FuelPurchasesReportDto data)
     {
-        var document = Document.Create(container =>
+        return Document.Create(container =>
         {
             container.Page(page =>
             {
@@ -58,13 +58,13 @@ public static partial class PdfReportService
 
                         table.Header(h =>
                         {
-                            h.Cell().Element(HCell).Text("التاريخ").Bold().FontSize(9f);
-                            h.Cell().Element(HCell).Text("نوع الوقود").Bold().FontSize(9f);
-                            h.Cell().Element(HCell).Text("الكمية المفوترة").Bold().FontSize(9f);
-                            h.Cell().Element(HCell).Text("المستلمة فعلياً").Bold().FontSize(9f);
-                            h.Cell().Element(HCell).Text("النقص").Bold().FontSize(9f);
-                            h.Cell().Element(HCell).Text("تكلفة الليتر").Bold().FontSize(9f);
-                            h.Cell().Element(HCell).Text("الإجمالي").Bold().FontSize(9f);
+                            h.Cell().Element(HeaderCell).Text("التاريخ").Bold().FontSize(FontSmall);
+                            h.Cell().Element(HeaderCell).Text("نوع الوقود").Bold().FontSize(FontSmall);
+                            h.Cell().Element(HeaderCell).Text("الكمية المفوترة").Bold().FontSize(FontSmall);
+                            h.Cell().Element(HeaderCell).Text("المستلمة فعلياً").Bold().FontSize(FontSmall);
+                            h.Cell().Element(HeaderCell).Text("النقص").Bold().FontSize(FontSmall);
+                            h.Cell().Element(HeaderCell).Text("تكلفة الليتر").Bold().FontSize(FontSmall);
+                            h.Cell().Element(HeaderCell).Text("الإجمالي").Bold().FontSize(FontSmall);
                         });
 
                         for (int i = 0; i < data.Purchases.Count; i++)
@@ -76,30 +76,30 @@ public static partial class PdfReportService
 
                             // Declared inside the loop so it captures this row's bg, making all
                             // seven cells of a row share one stripe colour.
-                            IContainer DC(IContainer c) => c.Background(bg).Padding(4).AlignCenter();
+                            IContainer DataCell(IContainer c) => c.Background(bg).Padding(4).AlignCenter();
 
-                            table.Cell().Element(DC).Text(p.Date.ToString("yyyy/MM/dd")).FontSize(9f);
-                            table.Cell().Element(DC).Text(p.FuelTypeName).FontSize(9f);
+                            table.Cell().Element(DataCell).Text(p.Date.ToString("yyyy/MM/dd")).FontSize(FontSmall);
+                            table.Cell().Element(DataCell).Text(p.FuelTypeName).FontSize(FontSmall);
                             // N0 rounds to whole litres using the current culture's group
                             // separator, so 1234.6 prints as 1,235 in en-US.
-                            table.Cell().Element(DC).Text($"{p.Qty:N0}").FontSize(9f);
-                            table.Cell().Element(DC).Text($"{p.ReceivedQty:N0}").FontSize(9f);
+                            table.Cell().Element(DataCell).Text($"{p.Qty:N0}").FontSize(FontSmall);
+                            table.Cell().Element(DataCell).Text($"{p.ReceivedQty:N0}").FontSize(FontSmall);
                             // Zero prints a dash. Only a positive shortage is red; a negative
                             // value still prints its number, in black.
-                            table.Cell().Element(DC).Text(p.ShortageQty != 0 ? $"{p.ShortageQty:N0}" : "—")
-                                .FontSize(9f).FontColor(p.ShortageQty > 0 ? RedColor : Colors.Black);
+                            table.Cell().Element(DataCell).Text(p.ShortageQty != 0 ? $"{p.ShortageQty:N0}" : "—")
+                                .FontSize(FontSmall).FontColor(p.ShortageQty > 0 ? RedColor : Colors.Black);
                             // Three decimals keep sub-unit prices visible; 0.1255 prints as 0.126
                             // (0,126 under comma-decimal cultures).
-                            table.Cell().Element(DC).Text($"{p.UnitCost:N3}").FontSize(9f);
-                            table.Cell().Element(DC)
+                            table.Cell().Element(DataCell).Text($"{p.UnitCost:N3}").FontSize(FontSmall);
+                            table.Cell().Element(DataCell)
                                 .Text(FormatMoney(p.TotalCost, data.Station.Currency))
-                                .FontSize(9f).Bold().FontColor(AccentColor);
+                                .FontSize(FontSmall).Bold().FontColor(AccentColor);
                         }
 
                         // Each table lambda needs its own copy because local functions are scoped
                         // to the lambda that declares them. Being static, this cannot capture
                         // per-row state.
-                        static IContainer HCell(IContainer c) => c.Background(AltRowColor).Padding(4).AlignCenter();
+                        static IContainer HeaderCell(IContainer c) => c.Background(AltRowColor).Padding(4).AlignCenter();
                     });
 
                     // ── Summary ───────────────────────────────────────
@@ -127,10 +127,10 @@ public static partial class PdfReportService
 
                         table.Header(h =>
                         {
-                            h.Cell().Element(HCell).Text("نوع الوقود").Bold().FontSize(9f);
-                            h.Cell().Element(HCell).Text("الكمية المفوترة").Bold().FontSize(9f);
-                            h.Cell().Element(HCell).Text("المستلمة فعلياً").Bold().FontSize(9f);
-                            h.Cell().Element(HCell).Text("إجمالي المبلغ").Bold().FontSize(9f);
+                            h.Cell().Element(HeaderCell).Text("نوع الوقود").Bold().FontSize(FontSmall);
+                            h.Cell().Element(HeaderCell).Text("الكمية المفوترة").Bold().FontSize(FontSmall);
+                            h.Cell().Element(HeaderCell).Text("المستلمة فعلياً").Bold().FontSize(FontSmall);
+                            h.Cell().Element(HeaderCell).Text("إجمالي المبلغ").Bold().FontSize(FontSmall);
                         });
 
                         for (int i = 0; i < data.ByFuelType.Count; i++)
@@ -138,40 +138,38 @@ public static partial class PdfReportService
                             var f  = data.ByFuelType[i];
                             var bg = i % 2 == 0 ? Colors.White : AltRowColor;
 
-                            IContainer DC(IContainer c) => c.Background(bg).Padding(4).AlignCenter();
+                            IContainer DataCell(IContainer c) => c.Background(bg).Padding(4).AlignCenter();
 
-                            table.Cell().Element(DC).Text(f.FuelTypeName).FontSize(9f);
-                            table.Cell().Element(DC).Text($"{f.TotalQty:N0} لتر").FontSize(9f);
-                            table.Cell().Element(DC).Text($"{f.TotalReceivedQty:N0} لتر").FontSize(9f);
-                            table.Cell().Element(DC)
+                            table.Cell().Element(DataCell).Text(f.FuelTypeName).FontSize(FontSmall);
+                            table.Cell().Element(DataCell).Text($"{f.TotalQty:N0} لتر").FontSize(FontSmall);
+                            table.Cell().Element(DataCell).Text($"{f.TotalReceivedQty:N0} لتر").FontSize(FontSmall);
+                            table.Cell().Element(DataCell)
                                 .Text(FormatMoney(f.TotalCost, data.Station.Currency))
-                                .FontSize(9f).Bold().FontColor(AccentColor);
+                                .FontSize(FontSmall).Bold().FontColor(AccentColor);
                         }
 
                         // Total row
-                        table.Cell().Element(TC).Text("الإجمالي").Bold().FontSize(9f).FontColor(PrimaryColor);
-                        table.Cell().Element(TC).Text($"{data.TotalQty:N0} لتر").Bold().FontSize(9f);
+                        table.Cell().Element(TotalCell).Text("الإجمالي").Bold().FontSize(FontSmall).FontColor(PrimaryColor);
+                        table.Cell().Element(TotalCell).Text($"{data.TotalQty:N0} لتر").Bold().FontSize(FontSmall);
                         // The received total is summed from the per-type rows, while the invoiced
                         // and cost totals beside it come from the report-level fields. The three
                         // agree only when those fields match the rows. With no rows, this cell
                         // prints 0.
-                        table.Cell().Element(TC).Text($"{data.ByFuelType.Sum(r => r.TotalReceivedQty):N0} لتر").Bold().FontSize(9f);
-                        table.Cell().Element(TC)
+                        table.Cell().Element(TotalCell).Text($"{data.ByFuelType.Sum(r => r.TotalReceivedQty):N0} لتر").Bold().FontSize(FontSmall);
+                        table.Cell().Element(TotalCell)
                             .Text(FormatMoney(data.TotalCost, data.Station.Currency))
-                            .Bold().FontSize(9f).FontColor(PrimaryColor);
+                            .Bold().FontSize(FontSmall).FontColor(PrimaryColor);
 
-                        static IContainer HCell(IContainer c) => c.Background(AltRowColor).Padding(4).AlignCenter();
+                        static IContainer HeaderCell(IContainer c) => c.Background(AltRowColor).Padding(4).AlignCenter();
 
                         // The heavier top border marks this row as the total. It is added after
                         // the loop, so it is always the last row.
-                        static IContainer TC(IContainer c) => c.BorderTop(1.5f).BorderColor(PrimaryColor).Padding(4).AlignCenter();
+                        static IContainer TotalCell(IContainer c) => c.BorderTop(1.5f).BorderColor(PrimaryColor).Padding(4).AlignCenter();
                     });
                 });
 
                 page.Footer().Element(BuildPageFooter);
             });
-        });
-
-        return document.GeneratePdf();
+        }).GeneratePdf();
     }
 }

@@ -66,11 +66,11 @@ public static partial class PdfReportService
                         // several pages.
                         table.Header(h =>
                         {
-                            h.Cell().Element(HCell).Text("التاريخ")        .FontSize(9).Bold();
-                            h.Cell().Element(HCell).Text("البيان")         .FontSize(9).Bold();
-                            h.Cell().Element(HCell).Text("مدين (سحب)")     .FontSize(9).Bold();
-                            h.Cell().Element(HCell).Text("دائن (إضافة)")   .FontSize(9).Bold();
-                            h.Cell().Element(HCell).Text("الرصيد")         .FontSize(9).Bold();
+                            h.Cell().Element(HeaderCell).Text("التاريخ")        .FontSize(FontSmall).Bold();
+                            h.Cell().Element(HeaderCell).Text("البيان")         .FontSize(FontSmall).Bold();
+                            h.Cell().Element(HeaderCell).Text("مدين (سحب)")     .FontSize(FontSmall).Bold();
+                            h.Cell().Element(HeaderCell).Text("دائن (إضافة)")   .FontSize(FontSmall).Bold();
+                            h.Cell().Element(HeaderCell).Text("الرصيد")         .FontSize(FontSmall).Bold();
                         });
 
                         var rowIdx = 0;
@@ -96,26 +96,26 @@ public static partial class PdfReportService
                             var debit  = e.Debit  > 0 ? $"{e.Debit:N0}"  : "—";
                             var credit = e.Credit > 0 ? $"{e.Credit:N0}" : "—";
 
-                            table.Cell().Element(c => C(c, bg))
-                                .Text(e.Date.ToString("yyyy/MM/dd")).FontSize(9).FontColor(isOpening ? Colors.White : Colors.Black);
+                            table.Cell().Element(c => LedgerCell(c, bg))
+                                .Text(e.Date.ToString("yyyy/MM/dd")).FontSize(FontSmall).FontColor(isOpening ? Colors.White : Colors.Black);
 
-                            table.Cell().Element(c => C(c, bg))
-                                .Text(e.Description).FontSize(9)
+                            table.Cell().Element(c => LedgerCell(c, bg))
+                                .Text(e.Description).FontSize(FontSmall)
                                 .BoldIf(isOpening || isInvoice || isSettlement)
                                 .FontColor(isOpening ? Colors.White : Colors.Black);
 
-                            table.Cell().Element(c => C(c, bg))
-                                .Text(debit).FontSize(9)
+                            table.Cell().Element(c => LedgerCell(c, bg))
+                                .Text(debit).FontSize(FontSmall)
                                 .FontColor(isOpening ? Colors.White : e.Debit > 0 ? RedColor : Colors.Black);
 
-                            table.Cell().Element(c => C(c, bg))
-                                .Text(credit).FontSize(9)
+                            table.Cell().Element(c => LedgerCell(c, bg))
+                                .Text(credit).FontSize(FontSmall)
                                 .FontColor(isOpening ? Colors.White : e.Credit > 0 ? GreenColor : Colors.Black);
 
                             // The balance is printed even when zero; zero counts as non-negative
                             // and takes AccentColor, while any negative balance is red.
-                            table.Cell().Element(c => C(c, bg))
-                                .Text($"{e.Balance:N0}").FontSize(9).Bold()
+                            table.Cell().Element(c => LedgerCell(c, bg))
+                                .Text($"{e.Balance:N0}").FontSize(FontSmall).Bold()
                                 .FontColor(isOpening ? Colors.White : e.Balance >= 0 ? AccentColor : RedColor);
 
                             // rowIdx counts every row, highlighted ones included, so the stripe

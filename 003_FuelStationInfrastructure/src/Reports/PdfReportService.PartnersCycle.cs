@@ -66,13 +66,13 @@ public static partial class PdfReportService
 
                         table.Header(h =>
                         {
-                            h.Cell().Element(HCell).Text("الشريك").FontSize(9).Bold();
-                            h.Cell().Element(HCell).Text("النسبة %").FontSize(9).Bold();
-                            h.Cell().Element(HCell).Text("ربح الدورة").FontSize(9).Bold();
-                            h.Cell().Element(HCell).Text("الإيداعات").FontSize(9).Bold();
-                            h.Cell().Element(HCell).Text("السحوبات").FontSize(9).Bold();
-                            h.Cell().Element(HCell).Text("الرصيد السابق").FontSize(9).Bold();
-                            h.Cell().Element(HCell).Text("الرصيد النهائي").FontSize(9).Bold();
+                            h.Cell().Element(HeaderCell).Text("الشريك").FontSize(FontSmall).Bold();
+                            h.Cell().Element(HeaderCell).Text("النسبة %").FontSize(FontSmall).Bold();
+                            h.Cell().Element(HeaderCell).Text("ربح الدورة").FontSize(FontSmall).Bold();
+                            h.Cell().Element(HeaderCell).Text("الإيداعات").FontSize(FontSmall).Bold();
+                            h.Cell().Element(HeaderCell).Text("السحوبات").FontSize(FontSmall).Bold();
+                            h.Cell().Element(HeaderCell).Text("الرصيد السابق").FontSize(FontSmall).Bold();
+                            h.Cell().Element(HeaderCell).Text("الرصيد النهائي").FontSize(FontSmall).Bold();
                         });
 
                         // Rows are drawn in the order the DTO supplies. Even indexes get white and
@@ -82,49 +82,49 @@ public static partial class PdfReportService
                             var p   = data.Rows[i];
                             Color bg = i % 2 == 0 ? Colors.White : AltRowColor;
 
-                            table.Cell().Element(c => DC(c, bg)).Text(p.PartnerName).FontSize(9);
-                            table.Cell().Element(c => DC(c, bg)).Text($"{p.Percent:N1}%").FontSize(9);
+                            table.Cell().Element(c => DataCell(c, bg)).Text(p.PartnerName).FontSize(FontSmall);
+                            table.Cell().Element(c => DataCell(c, bg)).Text($"{p.Percent:N1}%").FontSize(FontSmall);
                             // Any profit, deposit or withdrawal that is zero or below is shown as
                             // a dash rather than an amount. Only a strictly positive value is
                             // formatted and coloured.
-                            table.Cell().Element(c => DC(c, bg))
+                            table.Cell().Element(c => DataCell(c, bg))
                                 .Text(p.CycleProfit > 0 ? FormatMoney(p.CycleProfit, data.Station.Currency) : "—")
-                                .FontSize(9)
+                                .FontSize(FontSmall)
                                 .FontColor(p.CycleProfit > 0 ? GreenColor : Colors.Black);
-                            table.Cell().Element(c => DC(c, bg))
+                            table.Cell().Element(c => DataCell(c, bg))
                                 .Text(p.Deposits > 0 ? FormatMoney(p.Deposits, data.Station.Currency) : "—")
-                                .FontSize(9)
+                                .FontSize(FontSmall)
                                 .FontColor(p.Deposits > 0 ? GreenColor : Colors.Black);
-                            table.Cell().Element(c => DC(c, bg))
+                            table.Cell().Element(c => DataCell(c, bg))
                                 .Text(p.Withdrawals > 0 ? FormatMoney(p.Withdrawals, data.Station.Currency) : "—")
-                                .FontSize(9)
+                                .FontSize(FontSmall)
                                 .FontColor(p.Withdrawals > 0 ? RedColor : Colors.Black);
                             // Balances are always printed, even when zero. A negative value
                             // switches to red so debit positions stand out.
-                            table.Cell().Element(c => DC(c, bg))
+                            table.Cell().Element(c => DataCell(c, bg))
                                 .Text(FormatMoney(p.PreviousBalance, data.Station.Currency))
-                                .FontSize(9)
+                                .FontSize(FontSmall)
                                 .FontColor(p.PreviousBalance < 0 ? RedColor : Colors.Black);
                             // The final balance is bold. It uses the accent colour unless it is
                             // negative, matching the totals cell below.
-                            table.Cell().Element(c => DC(c, bg))
+                            table.Cell().Element(c => DataCell(c, bg))
                                 .Text(FormatMoney(p.FinalBalance, data.Station.Currency))
-                                .FontSize(9).Bold()
+                                .FontSize(FontSmall).Bold()
                                 .FontColor(p.FinalBalance < 0 ? RedColor : AccentColor);
                         }
 
                         // The totals row prints the DTO's precomputed totals instead of summing
                         // the rows here, so it relies on the caller keeping totals consistent with
                         // Rows.
-                        table.Cell().Element(TC).Text("الإجمالي").FontSize(9).Bold().FontColor(PrimaryColor);
+                        table.Cell().Element(TotalCell).Text("الإجمالي").FontSize(FontSmall).Bold().FontColor(PrimaryColor);
                         // TotalPercent uses the same N1 format as the rows, so the displayed total
                         // equals the value tested by the warning below.
-                        table.Cell().Element(TC).Text($"{data.TotalPercent:N1}%").FontSize(9).Bold();
-                        table.Cell().Element(TC).Text(FormatMoney(data.TotalCycleProfit, data.Station.Currency)).FontSize(9).Bold();
-                        table.Cell().Element(TC).Text(FormatMoney(data.TotalDeposits, data.Station.Currency)).FontSize(9).Bold();
-                        table.Cell().Element(TC).Text(FormatMoney(data.TotalWithdrawals, data.Station.Currency)).FontSize(9).Bold();
-                        table.Cell().Element(TC).Text(FormatMoney(data.TotalPreviousBalance, data.Station.Currency)).FontSize(9).Bold();
-                        table.Cell().Element(TC).Text(FormatMoney(data.TotalFinalBalance, data.Station.Currency)).FontSize(9).Bold()
+                        table.Cell().Element(TotalCell).Text($"{data.TotalPercent:N1}%").FontSize(FontSmall).Bold();
+                        table.Cell().Element(TotalCell).Text(FormatMoney(data.TotalCycleProfit, data.Station.Currency)).FontSize(FontSmall).Bold();
+                        table.Cell().Element(TotalCell).Text(FormatMoney(data.TotalDeposits, data.Station.Currency)).FontSize(FontSmall).Bold();
+                        table.Cell().Element(TotalCell).Text(FormatMoney(data.TotalWithdrawals, data.Station.Currency)).FontSize(FontSmall).Bold();
+                        table.Cell().Element(TotalCell).Text(FormatMoney(data.TotalPreviousBalance, data.Station.Currency)).FontSize(FontSmall).Bold();
+                        table.Cell().Element(TotalCell).Text(FormatMoney(data.TotalFinalBalance, data.Station.Currency)).FontSize(FontSmall).Bold()
                             .FontColor(data.TotalFinalBalance < 0 ? RedColor : AccentColor);
                     });
 
@@ -137,7 +137,7 @@ public static partial class PdfReportService
                         col.Item().Background("#fef9c3").Border(1).BorderColor("#eab308")
                             .Padding(10)
                             .Text($"⚠ ملاحظة: مجموع نسب الشركاء لهذه الدورة {data.TotalPercent:N1}% وليس 100% — راجع نسب الشركاء.")
-                            .FontSize(9).FontColor("#854d0e");
+                            .FontSize(FontSmall).FontColor("#854d0e");
                     }
                 });
 
@@ -147,13 +147,13 @@ public static partial class PdfReportService
 
         // Header and totals cells share HeaderRowColor, but header padding is smaller (6 vs 8) to
         // keep the bold column titles compact.
-        static IContainer HCell(IContainer c) =>
+        static IContainer HeaderCell(IContainer c) =>
             c.Background(HeaderRowColor).Padding(6).AlignRight();
         // The background is passed per call because the row colour alternates, while header and
         // totals cells are fixed.
-        static IContainer DC(IContainer c, Color bg) =>
+        static IContainer DataCell(IContainer c, Color bg) =>
             c.Background(bg).Padding(8).AlignRight();
-        static IContainer TC(IContainer c) =>
+        static IContainer TotalCell(IContainer c) =>
             c.Background(HeaderRowColor).Padding(8).AlignRight();
     }
 }

@@ -19,7 +19,7 @@ namespace FuelStation.Infrastructure.Reports
                 {
                     page.Size(PageSizes.A4.Landscape());
                     page.Margin(1.5f, Unit.Centimetre);
-                    page.DefaultTextStyle(t => t.FontFamily(ArabicFont).FontSize(9).DirectionFromRightToLeft());
+                    page.DefaultTextStyle(t => t.FontFamily(ArabicFont).FontSize(FontSmall).DirectionFromRightToLeft());
 
                     page.Header().Element(h => BuildPageHeader(h,
                         data.Station.Name, "تقرير قراءات المضخات"));
@@ -55,13 +55,13 @@ namespace FuelStation.Infrastructure.Reports
                             // pages, and their order must match the column definitions above.
                             table.Header(h =>
                             {
-                                h.Cell().Element(HH).Text("كود المضخة").Bold();
-                                h.Cell().Element(HH).Text("نوع الوقود").Bold();
-                                h.Cell().Element(HH).Text("العداد الافتتاحي").Bold();
-                                h.Cell().Element(HH).Text("تاريخ الافتتاح").Bold();
-                                h.Cell().Element(HH).Text("العداد الختامي").Bold();
-                                h.Cell().Element(HH).Text("تاريخ الختام").Bold();
-                                h.Cell().Element(HH).Text("المبيعات (لتر)").Bold();
+                                h.Cell().Element(CompactHeaderCell).Text("كود المضخة").Bold();
+                                h.Cell().Element(CompactHeaderCell).Text("نوع الوقود").Bold();
+                                h.Cell().Element(CompactHeaderCell).Text("العداد الافتتاحي").Bold();
+                                h.Cell().Element(CompactHeaderCell).Text("تاريخ الافتتاح").Bold();
+                                h.Cell().Element(CompactHeaderCell).Text("العداد الختامي").Bold();
+                                h.Cell().Element(CompactHeaderCell).Text("تاريخ الختام").Bold();
+                                h.Cell().Element(CompactHeaderCell).Text("المبيعات (لتر)").Bold();
                             });
 
                             for (int i = 0; i < data.Rows.Count; i++)
@@ -74,28 +74,28 @@ namespace FuelStation.Infrastructure.Reports
                                 // A local function so each row's cells capture that row's
                                 // background; it must be declared inside the loop to see the
                                 // current bg.
-                                IContainer DC(IContainer c) =>
+                                IContainer DataCell(IContainer c) =>
                                     c.Background(bg).Border(0.5f).BorderColor(Colors.Grey.Lighten1).Padding(4);
 
                                 // Cells fill the seven columns in order, so each row must add
                                 // exactly seven cells or every later row shifts.
-                                table.Cell().Element(DC)
+                                table.Cell().Element(DataCell)
                                     .Text(row.PumpCode);
-                                table.Cell().Element(DC)
+                                table.Cell().Element(DataCell)
                                     .Text(row.FuelTypeName);
                                 // N0 rounds to whole numbers with group separators in the current
                                 // culture, so 12345.6 prints as 12,346.
-                                table.Cell().Element(DC)
+                                table.Cell().Element(DataCell)
                                     .Text($"{row.Opening:N0}");
-                                table.Cell().Element(DC)
+                                table.Cell().Element(DataCell)
                                     .Text(row.OpeningDate.ToString("yyyy/MM/dd"));
-                                table.Cell().Element(DC)
+                                table.Cell().Element(DataCell)
                                     .Text($"{row.Closing:N0}");
                                 // An open reading with no closing date shows a dash instead of a
                                 // date.
-                                table.Cell().Element(DC)
+                                table.Cell().Element(DataCell)
                                     .Text(row.ClosingDate.HasValue ? row.ClosingDate.Value.ToString("yyyy/MM/dd") : "—");
-                                table.Cell().Element(DC)
+                                table.Cell().Element(DataCell)
                                     .Text($"{row.Distributed:N0}").Bold().FontColor(AccentColor);
                             }
                         });

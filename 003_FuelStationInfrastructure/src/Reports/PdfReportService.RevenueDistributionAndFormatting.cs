@@ -29,13 +29,13 @@ public static partial class PdfReportService
             });
             table.Header(h =>
             {
-                h.Cell().Element(HCell).Text("نوع الوقود").Bold();
-                h.Cell().Element(HCell).Text("سعر الشراء").Bold();
-                h.Cell().Element(HCell).Text("سعر البيع").Bold();
-                h.Cell().Element(HCell).Text("الكمية المباعة").Bold();
-                h.Cell().Element(HCell).Text("مجموع الشراء").Bold();
-                h.Cell().Element(HCell).Text("الإيراد").Bold();
-                h.Cell().Element(HCell).Text("صافي الربح").Bold();
+                h.Cell().Element(HeaderCell).Text("نوع الوقود").Bold();
+                h.Cell().Element(HeaderCell).Text("سعر الشراء").Bold();
+                h.Cell().Element(HeaderCell).Text("سعر البيع").Bold();
+                h.Cell().Element(HeaderCell).Text("الكمية المباعة").Bold();
+                h.Cell().Element(HeaderCell).Text("مجموع الشراء").Bold();
+                h.Cell().Element(HeaderCell).Text("الإيراد").Bold();
+                h.Cell().Element(HeaderCell).Text("صافي الربح").Bold();
             });
 
             for (var i = 0; i < data.FuelBreakdown.Count; i++)
@@ -43,22 +43,22 @@ public static partial class PdfReportService
                 var r    = data.FuelBreakdown[i];
                 // Even rows are white and odd rows shaded, counting from 0, so the first data row
                 // is always white.
-                var bg   = i % 2 == 0 ? Colors.White : (Color)AltRowColor;
+                var bg   = i % 2 == 0 ? Colors.White : AltRowColor;
 
-                table.Cell().Background(bg).Element(DC).Text(r.FuelTypeName);
+                table.Cell().Background(bg).Element(DataCell).Text(r.FuelTypeName);
                 // N0 rounds to whole units, so a price of 1.5 prints as 2 and fractional prices
                 // lose their detail.
-                table.Cell().Background(bg).Element(DC).Text($"{r.PurchaseUnitCost:N0}");
-                table.Cell().Background(bg).Element(DC).Text($"{r.SellPrice:N0}");
-                table.Cell().Background(bg).Element(DC).Text($"{r.Sold:N0}");
-                table.Cell().Background(bg).Element(DC).Text(FormatMoney(r.TotalPurchaseCost, data.Station.Currency));
-                table.Cell().Background(bg).Element(DC)
+                table.Cell().Background(bg).Element(DataCell).Text($"{r.PurchaseUnitCost:N0}");
+                table.Cell().Background(bg).Element(DataCell).Text($"{r.SellPrice:N0}");
+                table.Cell().Background(bg).Element(DataCell).Text($"{r.Sold:N0}");
+                table.Cell().Background(bg).Element(DataCell).Text(FormatMoney(r.TotalPurchaseCost, data.Station.Currency));
+                table.Cell().Background(bg).Element(DataCell)
                     .Text(FormatMoney(r.Revenue, data.Station.Currency))
                     .Bold();
-                table.Cell().Background(bg).Element(DC)
+                table.Cell().Background(bg).Element(DataCell)
                     .Text(FormatMoney(r.NetProfit, data.Station.Currency))
                     .Bold()
-                    .FontColor(r.NetProfit < 0 ? (Color)RedColor : (Color)GreenColor);
+                    .FontColor(r.NetProfit < 0 ? RedColor : GreenColor);
             }
 
             // Totals row
@@ -68,16 +68,16 @@ public static partial class PdfReportService
             var totalProfit   = data.FuelBreakdown.Sum(r => r.NetProfit);
             // Seven cells per row must match the seven column definitions, or QuestPDF wraps cells
             // into the next row.
-            table.Cell().Element(TC).Text("الإجمالي").Bold().FontColor(AccentColor);
-            table.Cell().Element(TC).Text("—");
-            table.Cell().Element(TC).Text("—");
+            table.Cell().Element(TotalCell).Text("الإجمالي").Bold().FontColor(AccentColor);
+            table.Cell().Element(TotalCell).Text("—");
+            table.Cell().Element(TotalCell).Text("—");
             // Litres are likewise taken from data.TotalSoldLiters, not summed from r.Sold.
-            table.Cell().Element(TC).Text($"{data.TotalSoldLiters:N0}").Bold();
-            table.Cell().Element(TC).Text(FormatMoney(totalPurchase, data.Station.Currency)).Bold();
+            table.Cell().Element(TotalCell).Text($"{data.TotalSoldLiters:N0}").Bold();
+            table.Cell().Element(TotalCell).Text(FormatMoney(totalPurchase, data.Station.Currency)).Bold();
             // The revenue total comes from data.FuelRevenue rather than a sum of the rows, so it
             // can differ from the column above it if the two sources disagree.
-            table.Cell().Element(TC).Text(FormatMoney(data.FuelRevenue, data.Station.Currency)).Bold().FontColor(AccentColor);
-            table.Cell().Element(TC).Text(FormatMoney(totalProfit, data.Station.Currency)).Bold().FontColor(totalProfit < 0 ? (Color)RedColor : (Color)GreenColor);
+            table.Cell().Element(TotalCell).Text(FormatMoney(data.FuelRevenue, data.Station.Currency)).Bold().FontColor(AccentColor);
+            table.Cell().Element(TotalCell).Text(FormatMoney(totalProfit, data.Station.Currency)).Bold().FontColor(totalProfit < 0 ? RedColor : GreenColor);
         });
     }
 
@@ -97,19 +97,19 @@ public static partial class PdfReportService
             });
             table.Header(h =>
             {
-                h.Cell().Element(HCell).Text("اسم الشريك").Bold();
-                h.Cell().Element(HCell).Text("النسبة %").Bold();
-                h.Cell().Element(HCell).Text("المبلغ").Bold();
+                h.Cell().Element(HeaderCell).Text("اسم الشريك").Bold();
+                h.Cell().Element(HeaderCell).Text("النسبة %").Bold();
+                h.Cell().Element(HeaderCell).Text("المبلغ").Bold();
             });
             for (var i = 0; i < rows.Count; i++)
             {
                 var r  = rows[i];
-                var bg = i % 2 == 0 ? Colors.White : (Color)AltRowColor;
+                var bg = i % 2 == 0 ? Colors.White : AltRowColor;
                 // Three cells per row must match the three columns defined above.
-                table.Cell().Background(bg).Element(DC).Text(r.PartnerName);
+                table.Cell().Background(bg).Element(DataCell).Text(r.PartnerName);
                 // One decimal place keeps shares like 33.3% visible that N0 would round to 33.
-                table.Cell().Background(bg).Element(DC).Text($"{r.Percent:N1}%");
-                table.Cell().Background(bg).Element(DC)
+                table.Cell().Background(bg).Element(DataCell).Text($"{r.Percent:N1}%");
+                table.Cell().Background(bg).Element(DataCell)
                     .Text(FormatMoney(r.Amount, currency)).Bold().FontColor(AccentColor);
             }
         });

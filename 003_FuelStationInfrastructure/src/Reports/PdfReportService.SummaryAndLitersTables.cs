@@ -24,7 +24,7 @@ public static partial class PdfReportService
                 bool hi = highlightLast && idx == rows.Length - 1;
                 // Rows alternate white and the alternate colour starting with white at index 0,
                 // while the highlighted row takes the header colour instead.
-                Color bg = hi ? (Color)HeaderRowColor : (idx % 2 == 0 ? Colors.White : (Color)AltRowColor);
+                Color bg = hi ? HeaderRowColor : (idx % 2 == 0 ? Colors.White : AltRowColor);
 
                 IContainer Cell(IContainer e) => e.Background(bg).BorderBottom(1)
                     .BorderColor(Colors.Grey.Lighten2).Padding(7);
@@ -32,7 +32,7 @@ public static partial class PdfReportService
                 // The value cell is added before the label cell, so the value fills the first
                 // (wider, 3-part) column and the label the second (2-part) one.
                 table.Cell().Element(Cell)
-                    .Text(value).FontColor(hi ? (Color)AccentColor : Colors.Black).BoldIf(hi).FontSize(FontNormal);
+                    .Text(value).FontColor(hi ? AccentColor : Colors.Black).BoldIf(hi).FontSize(FontNormal);
 
                 table.Cell().Element(Cell)
                     .Text(label).BoldIf(hi).FontSize(FontNormal);
@@ -60,49 +60,49 @@ public static partial class PdfReportService
             // Header
             table.Header(h =>
             {
-                h.Cell().Element(HCell).Text("نوع الوقود").Bold();
-                h.Cell().Element(HCell).Text("مشتراة").Bold();
-                h.Cell().Element(HCell).Text("نقص تسليم").Bold();
-                h.Cell().Element(HCell).Text("موزَّعة").Bold();
-                h.Cell().Element(HCell).Text("مجانية").Bold();
-                h.Cell().Element(HCell).Text("مباعة").Bold();
+                h.Cell().Element(HeaderCell).Text("نوع الوقود").Bold();
+                h.Cell().Element(HeaderCell).Text("مشتراة").Bold();
+                h.Cell().Element(HeaderCell).Text("نقص تسليم").Bold();
+                h.Cell().Element(HeaderCell).Text("موزَّعة").Bold();
+                h.Cell().Element(HeaderCell).Text("مجانية").Bold();
+                h.Cell().Element(HeaderCell).Text("مباعة").Bold();
             });
 
             // Data rows
             for (int i = 0; i < data.FuelBreakdown.Count; i++)
             {
                 var f  = data.FuelBreakdown[i];
-                Color bg = i % 2 == 0 ? Colors.White : (Color)AltRowColor;
+                Color bg = i % 2 == 0 ? Colors.White : AltRowColor;
 
-                IContainer DC(IContainer e) => e.Background(bg).BorderBottom(1)
+                IContainer DataCell(IContainer e) => e.Background(bg).BorderBottom(1)
                     .BorderColor(Colors.Grey.Lighten2).Padding(6).AlignCenter();
 
-                table.Cell().Element(DC).Text(f.FuelTypeName);
+                table.Cell().Element(DataCell).Text(f.FuelTypeName);
                 // N0 rounds to whole litres with group separators, so a total may differ by
                 // rounding from the sum of the displayed row values.
-                table.Cell().Element(DC).Text($"{f.PurchasedQty:N0}");
-                table.Cell().Element(DC).Text($"{f.ShortageQty:N0}");
-                table.Cell().Element(DC).Text($"{f.Distributed:N0}");
-                table.Cell().Element(DC).Text($"{f.Free:N0}");
-                table.Cell().Element(DC).Text($"{f.Sold:N0}");
+                table.Cell().Element(DataCell).Text($"{f.PurchasedQty:N0}");
+                table.Cell().Element(DataCell).Text($"{f.ShortageQty:N0}");
+                table.Cell().Element(DataCell).Text($"{f.Distributed:N0}");
+                table.Cell().Element(DataCell).Text($"{f.Free:N0}");
+                table.Cell().Element(DataCell).Text($"{f.Sold:N0}");
             }
 
             // Totals row
-            table.Cell().Element(TC).Text("الإجمالي").Bold().FontColor(AccentColor);
-            table.Cell().Element(TC).Text($"{data.TotalPurchasedLiters:N0}").Bold();
-            table.Cell().Element(TC).Text($"{data.TotalShortageLiters:N0}").Bold();
-            table.Cell().Element(TC).Text($"{data.TotalDistributedLiters:N0}").Bold();
+            table.Cell().Element(TotalCell).Text("الإجمالي").Bold().FontColor(AccentColor);
+            table.Cell().Element(TotalCell).Text($"{data.TotalPurchasedLiters:N0}").Bold();
+            table.Cell().Element(TotalCell).Text($"{data.TotalShortageLiters:N0}").Bold();
+            table.Cell().Element(TotalCell).Text($"{data.TotalDistributedLiters:N0}").Bold();
             // The free total is derived as distributed minus sold rather than summed from the
             // rows' Free values, so it matches the column above only if each row's Free equals
             // Distributed minus Sold; e.g. 12,000 distributed and 11,400 sold prints 600.
-            table.Cell().Element(TC).Text($"{data.TotalDistributedLiters - data.TotalSoldLiters:N0}").Bold();
-            table.Cell().Element(TC).Text($"{data.TotalSoldLiters:N0}").Bold();
+            table.Cell().Element(TotalCell).Text($"{data.TotalDistributedLiters - data.TotalSoldLiters:N0}").Bold();
+            table.Cell().Element(TotalCell).Text($"{data.TotalSoldLiters:N0}").Bold();
         });
 
-        static IContainer HCell(IContainer e) => e.Background(HeaderRowColor).BorderBottom(1)
+        static IContainer HeaderCell(IContainer e) => e.Background(HeaderRowColor).BorderBottom(1)
             .BorderColor(Colors.Grey.Lighten2).Padding(6).AlignCenter();
 
-        static IContainer TC(IContainer e) => e.Background(HeaderRowColor).BorderTop(1)
+        static IContainer TotalCell(IContainer e) => e.Background(HeaderRowColor).BorderTop(1)
             .BorderColor(AccentColor).Padding(6).AlignCenter();
     }
 }

@@ -22,7 +22,7 @@ public static partial class PdfReportService
                 page.Margin(1.5f, Unit.Centimetre);
                 // Arabic font and right-to-left direction are set once here so every text block,
                 // including the header, footer and cards, inherits them.
-                page.DefaultTextStyle(t => t.FontFamily(ArabicFont).FontSize(9).DirectionFromRightToLeft());
+                page.DefaultTextStyle(t => t.FontFamily(ArabicFont).FontSize(FontSmall).DirectionFromRightToLeft());
 
                 page.Header().Element(h => BuildPageHeader(h,
                     data.Station.Name, "تقرير حركة الخزانات"));
@@ -56,11 +56,11 @@ public static partial class PdfReportService
 
                         table.Header(h =>
                         {
-                            h.Cell().Element(HH).Text("الحركة").Bold();
-                            h.Cell().Element(HH).Text("التاريخ").Bold();
-                            h.Cell().Element(HH).Text("نوع الوقود").Bold();
-                            h.Cell().Element(HH).Text("اللترات").Bold();
-                            h.Cell().Element(HH).Text("ملاحظات").Bold();
+                            h.Cell().Element(CompactHeaderCell).Text("الحركة").Bold();
+                            h.Cell().Element(CompactHeaderCell).Text("التاريخ").Bold();
+                            h.Cell().Element(CompactHeaderCell).Text("نوع الوقود").Bold();
+                            h.Cell().Element(CompactHeaderCell).Text("اللترات").Bold();
+                            h.Cell().Element(CompactHeaderCell).Text("ملاحظات").Bold();
                         });
 
                         // Indexed loop so the row position drives striping: even rows white, odd
@@ -80,13 +80,13 @@ public static partial class PdfReportService
                                 _ => Colors.Black
                             };
 
-                            table.Cell().Element(c => DC(c, bg)).Text(row.MovementLabel).Bold().FontColor(typeColor);
+                            table.Cell().Element(c => DataCell(c, bg)).Text(row.MovementLabel).Bold().FontColor(typeColor);
                             // Fixed pattern such as 2024/03/05 keeps every date row the same
                             // width.
-                            table.Cell().Element(c => DC(c, bg)).Text(row.Date.ToString("yyyy/MM/dd"));
-                            table.Cell().Element(c => DC(c, bg)).Text(row.FuelTypeName);
-                            table.Cell().Element(c => DC(c, bg)).Text($"{row.Liters:N0}").Bold();
-                            table.Cell().Element(c => DC(c, bg)).Text(row.Notes);
+                            table.Cell().Element(c => DataCell(c, bg)).Text(row.Date.ToString("yyyy/MM/dd"));
+                            table.Cell().Element(c => DataCell(c, bg)).Text(row.FuelTypeName);
+                            table.Cell().Element(c => DataCell(c, bg)).Text($"{row.Liters:N0}").Bold();
+                            table.Cell().Element(c => DataCell(c, bg)).Text(row.Notes);
                         }
                     });
 
