@@ -129,8 +129,7 @@ public static class DbSeeder
     {
         // Categories are inserted only when the table has no rows at all. A partly filled table is
         // left as it is.
-        var hasAny = context.ExpenseCategories.Any();
-        if (hasAny) return;
+        if (context.ExpenseCategories.Any()) return;
 
         foreach (var name in DefaultExpenseCategories)
             context.ExpenseCategories.Add(new ExpenseCategory { Name = name });

@@ -23,16 +23,16 @@ public static class MasterDbSeeder
     {
         // Each step checks before it creates, so the seeder can run at every startup without
         // making duplicates.
-        if (!await roleManager.RoleExistsAsync("SaasAdmin"))
+        if (!await roleManager.RoleExistsAsync(DbSeeder.RoleSaasAdmin))
         {
-            await roleManager.CreateAsync(new AppRole("SaasAdmin")
+            await roleManager.CreateAsync(new AppRole(DbSeeder.RoleSaasAdmin)
             {
                 Description = "مدير منظومة الـ SaaS — صلاحية كاملة على القاعدة الرئيسية",
             });
-            logger.LogInformation("Master Seed: تمّ إنشاء دور {Role}.", "SaasAdmin");
+            logger.LogInformation("Master Seed: تمّ إنشاء دور {Role}.", DbSeeder.RoleSaasAdmin);
         }
 
-        // SaasViewer: a read-only master-panel role (CLOUD-03).
+        // SaasViewer: a read-only master-panel role.
         if (!await roleManager.RoleExistsAsync(RoleSaasViewer))
         {
             await roleManager.CreateAsync(new AppRole(RoleSaasViewer)
@@ -66,7 +66,7 @@ public static class MasterDbSeeder
         }
 
         // This relies on the SaasAdmin role created above. The result of this call is not checked.
-        await userManager.AddToRoleAsync(user, "SaasAdmin");
+        await userManager.AddToRoleAsync(user, DbSeeder.RoleSaasAdmin);
         logger.LogWarning(
             "Master Seed: تمّ إنشاء حساب مدير SaaS افتراضي ({Email}) بكلمة مرور مؤقّتة — غيّرها فوراً.",
             DefaultAdminEmail);

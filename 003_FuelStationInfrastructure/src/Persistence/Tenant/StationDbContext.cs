@@ -58,10 +58,10 @@ public class StationDbContext : DbContext
     public DbSet<TaxSetting> TaxSettings => Set<TaxSetting>();
     public DbSet<AuditLog> AuditLogs => Set<AuditLog>();
 
-    // مستخدمو تطبيق الموبايل للمحطة (PARITY-03)
+    // مستخدمو تطبيق الموبايل للمحطة
     public DbSet<MobileUser> MobileUsers => Set<MobileUser>();
 
-    // سجلّ المزامنة التوافقية — نقل التغييرات القادمة من الموبايل (SYNC-SANDBOX Phase 1)
+    // سجلّ المزامنة التوافقية — نقل التغييرات القادمة من الموبايل
     public DbSet<SyncIngestLog> SyncIngestLogs => Set<SyncIngestLog>();
 
     /// <summary>
@@ -77,14 +77,13 @@ public class StationDbContext : DbContext
         // الهوية تعيش حصرياً في القاعدة الرئيسية. إعدادات جداول بيانات المحطة
         // (Station, FuelType, PumpReading...) في ذات المجلّد تُسجَّل. LicenseConfiguration
         // و ChangeLogConfiguration تعيش في الرئيسية فقط → مُستبعَدة أيضاً.
-        var excluded = ExcludedSharedConfigurations;
 
         // Only configuration classes whose namespace is exactly the shared Configurations
         // namespace are picked up. Classes in sub-namespaces, such as Tenant.Configurations, are
         // skipped, so each of those must be applied by hand as below.
         builder.ApplyConfigurationsFromAssembly(typeof(StationDbContext).Assembly,
             type => type.Namespace == "FuelStation.Infrastructure.Persistence.Configurations"
-                    && !excluded.Contains(type));
+                    && !ExcludedSharedConfigurations.Contains(type));
 
         // إعداد خاصّ بالمزامنة (ليس في مجلّد Configurations المشترك)
         builder.ApplyConfiguration(new Configurations.SyncIngestLogConfiguration());
