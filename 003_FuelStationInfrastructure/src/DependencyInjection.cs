@@ -66,7 +66,7 @@ public static class DependencyInjection
         // then reused for the process lifetime.
         services.AddSingleton<IEnumerable<IModule>>(sp => sp.GetRequiredService<ModuleLoader>().LoadAll());
 
-        // ==================== مزامنة السحابة (المرحلة 4) ====================
+        // ==================== مزامنة السحابة ====================
         // مزود تسلسل سجل التغييرات (محلي، يتفادى Database.SqlQuery الموصولة بسياق مؤقت).
         services.AddSingleton<IChangeLogSequenceProvider, ChangeLogSequenceProvider>();
         // خدمة النسخ الاحتياطي المحلي لقاعدة محطة SQLite.

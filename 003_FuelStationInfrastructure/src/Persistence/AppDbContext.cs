@@ -89,7 +89,7 @@ public class AppDbContext(
     }
 
     /// <summary>Her yazma operasyonu, aynı commit'te bir değişim kaydı üretir
-    /// (offline-first çekirdek; SYNC_PROTOCOL.md §7.2). Senkronize entity'ler için.</summary>
+    /// (offline-first çekirdek). Senkronize entity'ler için.</summary>
     private void RecordChangeLog(DateTime now)
     {
         // The ChangeLog entries added here sit in the tracker, but ChangeLog is logged only if the

@@ -1,7 +1,7 @@
 namespace FuelStation.Infrastructure.Sync;
 
 /// <summary>
-/// مزوّد تسلسل واحد متزايد لقيم <c>ChangeSequenceNumber</c> في <c>ChangeLog</c>.
+/// مزوّد تسلسل واحد متزايد لقيم <c>Seq</c> في <c>ChangeLog</c>.
 /// </summary>
 public interface IChangeLogSequenceProvider
 {

@@ -53,7 +53,7 @@ public sealed class SyncPushService : ISyncPushService
     /// مانع تزامن داخل العملية: إذا كانت دورة دفع ما تزال جارية فإن
     /// الدورة التالية تُتخطّى بدل أن تبدأ بالتوازي معها. وبدون هذا المانع
     /// يمكن لدورتين متوازيتين أن تقرأا الصفوف <i>نفسها</i> من ChangeLog
-    /// (كلاهما ما يزال غير مؤكَّد لأن التأشير Confirmed يحدث بعد استجابة
+    /// (كلاهما ما يزال غير مؤكَّد لأن التأشير Synced يحدث بعد استجابة
     /// السحابة)، فترسلان حزمتين مكرَّرتين.
     /// </summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
@@ -134,7 +134,7 @@ public sealed class SyncPushService : ISyncPushService
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
 
-        // الصفوف المعلَّقة: كل ما في ChangeLog حالته ليست Confirmed
+        // الصفوف المعلَّقة: كل ما في ChangeLog حالته ليست Synced
         // (Pending/Failed)، بترتيب Seq، بحدٍّ أقصى حجم الدفعة.
         var pending = await db.ChangeLogs
             .Where(c => c.SyncStatus != SyncStatus.Synced)
@@ -253,7 +253,7 @@ public sealed class SyncPushService : ISyncPushService
                 // ويُعاد إرساله في الدورة التالية.
                 change.RetryCount++;
                 // A row missing from both lists becomes Failed. Since the query selects everything
-                // not Confirmed, Failed rows are still picked up and resent.
+                // not Synced, Failed rows are still picked up and resent.
                 change.SyncStatus = SyncStatus.Failed;
             }
         }
@@ -295,7 +295,7 @@ public sealed class SyncPushService : ISyncPushService
     {
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-        // This uses the same "not Confirmed" filter as the push query, so Failed rows are counted
+        // This uses the same "not Synced" filter as the push query, so Failed rows are counted
         // as pending too.
         return await db.ChangeLogs.CountAsync(c => c.SyncStatus != SyncStatus.Synced, ct);
     }

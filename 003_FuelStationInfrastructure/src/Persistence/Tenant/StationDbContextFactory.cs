@@ -7,7 +7,7 @@ namespace FuelStation.Infrastructure.Persistence.Tenant;
 
 /// <summary>
 /// Resolves a <see cref="StationDbContext"/> at request time from the
-/// station-to-connection-string mapping in the master DB (Decision #10).
+/// station-to-connection-string mapping in the master DB.
 /// The stored connection string is decrypted with Data Protection; the schema
 /// upgrade check runs once per station for the lifetime of the process.
 /// </summary>

@@ -5,8 +5,8 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 namespace FuelStation.Infrastructure.Persistence.Master.Configurations;
 
 /// <summary>
-/// Persisted configuration for the master audit log (master-DB I/O hardening,
-/// PERF-02). Creation time and target station become indexed lookup columns;
+/// Persisted configuration for the master audit log (master-DB I/O hardening).
+/// Creation time and target station become indexed lookup columns;
 /// Details is bounded so it fits in NVARCHAR(2000).
 /// </summary>
 public class AdminAuditLogConfiguration : IEntityTypeConfiguration<AdminAuditLog>
