@@ -6,7 +6,7 @@ using QuestPDF.Infrastructure;
 namespace FuelStation.Infrastructure.Reports;
 
 /// <summary>
-/// خدمة توليد PDF لتقارير النزول الفعلي والعقود.
+/// خدمة توليد تقارير PDF.
 /// </summary>
 public static partial class PdfReportService
 {

@@ -9,7 +9,7 @@ namespace FuelStation.Infrastructure.Reports;
 
 /// <summary>
 /// خدمة تخطيط وإنشاء تقارير PDF — تتلقى DTO جاهزاً من الـ Application.
-/// تحتوي على كل منطق LayoutRendering الخاص بـ QuestPDF حصراً هنا.
+/// تحتوي على كل منطق التخطيط والرسم الخاص بـ QuestPDF حصراً هنا.
 /// </summary>
 public static partial class PdfReportService
 {
