@@ -43,8 +43,8 @@ namespace FuelStation.Application.Features.Reports;
         /// One row per fuel type in a cycle's report. Quantities are in liters and amounts in the
         /// station's currency. The report query sets Sold = max(0, Distributed - Free), Revenue =
         /// Sold * SellPrice and NetProfit = Revenue - TotalPurchaseCost, recomputed from the
-        /// readings, so they need not sum exactly to the report's stored FuelPurchasesCost or
-        /// NetProfit.
+        /// readings and the cycle's purchases, so they need not sum exactly to the report's stored
+        /// FuelPurchasesCost or NetProfit.
         /// </summary>
         public record FuelTypeFinancialRow(
             string  FuelTypeName,

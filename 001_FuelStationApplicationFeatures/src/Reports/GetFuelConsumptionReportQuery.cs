@@ -7,7 +7,7 @@ namespace FuelStation.Application.Features.Reports;
 /// Covers the closed cycles within the range, broken down by fuel type:
 /// - Litres distributed (meter movement)
 /// - Free litres
-/// - Litres sold = Distributed - Free, sell price and revenue
+/// - Litres sold = max(0, Distributed - Free), sell price and revenue
 /// - Grand totals over all cycles
 /// </summary>
 /// <param name="StationId">Station identifier</param>
