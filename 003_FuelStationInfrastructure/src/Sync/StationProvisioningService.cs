@@ -18,9 +18,6 @@ public sealed class StationProvisioningService(
     IDataProtectionProvider dataProtectionProvider,
     IConfiguration configuration) : IStationProvisioningService
 {
-    /// <summary>Must match the purpose StationDbContextFactory unprotects with.</summary>
-    private const string ProtectorPurpose = "FuelStation.StationConnectionString";
-
     public async Task<StationProvisionResult> ProvisionAsync(Guid stationId, string name, string? code, CancellationToken ct = default)
     {
         if (await master.StationTenants.AnyAsync(t => t.Id == stationId, ct))
@@ -47,7 +44,7 @@ public sealed class StationProvisioningService(
             StationTenantId = stationId,
             Server = builder.DataSource,
             Database = builder.InitialCatalog,
-            EncryptedConnectionString = dataProtectionProvider.CreateProtector(ProtectorPurpose).Protect(builder.ConnectionString),
+            EncryptedConnectionString = dataProtectionProvider.CreateProtector(StationDbContextFactory.ProtectorPurpose).Protect(builder.ConnectionString),
             IsActive = true,
             CreatedAt = now,
             UpdatedAt = now
@@ -88,7 +85,7 @@ public sealed class StationProvisioningService(
 
         if (dropDatabase)
         {
-            var protector = dataProtectionProvider.CreateProtector(ProtectorPurpose);
+            var protector = dataProtectionProvider.CreateProtector(StationDbContextFactory.ProtectorPurpose);
             foreach (var mapping in await master.StationConnectionStrings.Where(c => c.StationTenantId == stationId).ToListAsync(ct))
             {
                 await using var station = new StationDbContext(new DbContextOptionsBuilder<StationDbContext>()

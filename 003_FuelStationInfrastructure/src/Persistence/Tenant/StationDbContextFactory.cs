@@ -17,7 +17,7 @@ public sealed class StationDbContextFactory : IStationDbContextFactory
     /// This purpose string is part of the Data Protection key derivation. Changing it makes every
     /// stored EncryptedConnectionString fail to Unprotect.
     /// </summary>
-    private const string ProtectorPurpose = "FuelStation.StationConnectionString";
+    internal const string ProtectorPurpose = "FuelStation.StationConnectionString";
 
     private readonly MasterDbContext _master;
     private readonly IDataProtectionProvider _dataProtectionProvider;
